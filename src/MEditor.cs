@@ -1,0 +1,178 @@
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media.Media3D;
+using Microsoft.ML.OnnxRuntime;
+
+namespace MotionStudio;
+
+/// <summary>MEditor: an animation studio - layers, keyframes, easing</summary>
+public partial class MainWindow : Window
+{
+    // register every command (all discoverable in the menu)
+    void BuildCommands()
+    {
+        Cmd Sep(string menu) => new(menu, "-", () => { }, []);
+        cmds = new List<Cmd>
+        {
+            // ---------------------------------------------------------- File
+            new("File", "_Home screen", () => ShowHome(), (Key.H, ModifierKeys.Control | ModifierKeys.Shift)),
+            Sep("File"),
+            new("File", "_New project", () => New_Click(this, new RoutedEventArgs()), (Key.N, ModifierKeys.Control)),
+            new("File", "_Open...", () => Open_Click(this, new RoutedEventArgs()), (Key.O, ModifierKeys.Control)),
+            new("File", "_Save", () => Save(false), (Key.S, ModifierKeys.Control)),
+            new("File", "Save _As...", () => Save(true), (Key.S, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("File", "Save a cop_y...", SaveCopy),
+            new("File", "_Increment and save", IncrementAndSave, (Key.S, ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)),
+            new("File", "Show project in _folder", ShowInFolder),
+            Sep("File"),
+            new("File", "Export _MP4 (needs ffmpeg)...", () => ExportMp4_Click(this, new RoutedEventArgs()), (Key.E, ModifierKeys.Control)),
+            new("File", "Export _PNG sequence...", () => ExportPng_Click(this, new RoutedEventArgs()), (Key.E, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("File", "Save _frame as PNG...", SaveFrame, (Key.S, ModifierKeys.Control | ModifierKeys.Alt)),
+            Sep("File"),
+            new("File", "E_xit", Close, (Key.Q, ModifierKeys.Control)),
+
+            // ---------------------------------------------------------- Edit
+            new("Edit", "_Undo", Undo, (Key.Z, ModifierKeys.Control)),
+            new("Edit", "_Redo", Redo, (Key.Y, ModifierKeys.Control), (Key.Z, ModifierKeys.Control | ModifierKeys.Shift)),
+            Sep("Edit"),
+            new("Edit", "Cu_t layer", CutLayer, (Key.X, ModifierKeys.Control)),
+            new("Edit", "_Copy layer", CopyLayer, (Key.C, ModifierKeys.Control)),
+            new("Edit", "_Paste layer", PasteLayer, (Key.V, ModifierKeys.Control)),
+            new("Edit", "_Duplicate layer", DuplicateLayer, (Key.D, ModifierKeys.Control)),
+            new("Edit", "_Split layer at playhead", SplitLayer, (Key.D, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("Edit", "De_lete layer", () => { if (!GraphDeleteKey()) DeleteLayer(); }, (Key.Delete, ModifierKeys.None), (Key.Back, ModifierKeys.None)),
+            Sep("Edit"),
+            new("Edit", "Keyframes: _Easy Ease", () => SetInterp(KeyInterp.Ease, "Easy Ease"), (Key.F9, ModifierKeys.None)),
+            new("Edit", "Keyframes: Linear", () => SetInterp(KeyInterp.Linear, "Linear"), (Key.F9, ModifierKeys.Shift)),
+            new("Edit", "Keyframes: _Hold", () => SetInterp(KeyInterp.Hold, "Hold"), (Key.H, ModifierKeys.Control | ModifierKeys.Alt)),
+            new("Edit", "Keyframes: Auto (follow Ease switch)", () => SetInterp(KeyInterp.Auto, "Auto"), (Key.F9, ModifierKeys.Control)),
+            Sep("Edit"),
+            new("Edit", "Trim layer _start to playhead", TrimInToPlayhead, (Key.OemOpenBrackets, ModifierKeys.Alt)),
+            new("Edit", "Trim layer _end to playhead", TrimOutToPlayhead, (Key.OemCloseBrackets, ModifierKeys.Alt)),
+            Sep("Edit"),
+            new("Edit", "Select layer _above", () => SelectRelative(-1), (Key.Up, ModifierKeys.None)),
+            new("Edit", "Select layer _below", () => SelectRelative(1), (Key.Down, ModifierKeys.None)),
+            new("Edit", "Select _all layers", SelectAll, (Key.A, ModifierKeys.Control)),
+            new("Edit", "Dese_lect", Deselect, (Key.Escape, ModifierKeys.None)),
+
+            // --------------------------------------------------------- Layer
+            new("Layer", "New _Solid", () => AddSolid_Click(this, new RoutedEventArgs()), (Key.L, ModifierKeys.Control)),
+            new("Layer", "New _Ellipse", () => AddEllipse_Click(this, new RoutedEventArgs()), (Key.L, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("Layer", "New _Text", () => AddText_Click(this, new RoutedEventArgs()), (Key.T, ModifierKeys.Control)),
+            new("Layer", "New _Gradient", AddGradient, (Key.G, ModifierKeys.Control)),
+            new("Layer", "New Sta_r", AddStar, (Key.P, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("Layer", "Import _Picture...", () => AddImage_Click(this, new RoutedEventArgs()), (Key.P, ModifierKeys.Control)),
+            new("Layer", "Import _Video... (needs ffmpeg)", () => AddVideo_Click(this, new RoutedEventArgs()), (Key.I, ModifierKeys.Control)),
+            Sep("Layer"),
+            new("Layer", "Bring _forward", () => Move(-1), (Key.OemCloseBrackets, ModifierKeys.Control)),
+            new("Layer", "Send _backward", () => Move(1), (Key.OemOpenBrackets, ModifierKeys.Control)),
+            new("Layer", "Bring to _front", () => MoveTo(0), (Key.OemCloseBrackets, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("Layer", "Send to bac_k", () => MoveTo(Cur.Count - 1), (Key.OemOpenBrackets, ModifierKeys.Control | ModifierKeys.Shift)),
+            Sep("Layer"),
+            new("Layer", "_Rename", RenameSelected, (Key.F2, ModifierKeys.None)),
+            new("Layer", "Show / _hide", () => { ToggleVisible(selected); RefreshProps(); }, (Key.H, ModifierKeys.None)),
+            new("Layer", "Solo", ToggleSolo, (Key.S, ModifierKeys.None)),
+            new("Layer", "Lock", ToggleLock, (Key.L, ModifierKeys.None)),
+            Sep("Layer"),
+            new("Layer", "Pre-_compose", Precompose, (Key.C, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("Layer", "Open composition", OpenSelectedComp, (Key.Enter, ModifierKeys.None)),
+            new("Layer", "Back to parent composition", () => ExitComp(1), (Key.Up, ModifierKeys.Alt)),
+            new("Layer", "Release composition", ReleaseComp, (Key.U, ModifierKeys.Control | ModifierKeys.Shift)),
+            Sep("Layer"),
+            new("Layer", "Remove all effects", RemoveAllEffects, (Key.E, ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)),
+            new("Layer", "Save as _preset...", SaveUserPreset, (Key.P, ModifierKeys.Control | ModifierKeys.Alt)),
+            Sep("Layer"),
+            new("Layer", "_3D layer", Toggle3D, (Key.D3, ModifierKeys.Control | ModifierKeys.Alt)),
+            new("Layer", "New _camera", NewCamera, (Key.C, ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)),
+            new("Layer", "New _light", () => NewLight(LightKind.Point), (Key.L, ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)),
+
+            // --------------------------------------------------------- View
+            new("View", "_Play / pause", TogglePlay, (Key.Space, ModifierKeys.None)),
+            Sep("View"),
+            new("View", "Go to _start", () => SetTime(0, true), (Key.Home, ModifierKeys.None)),
+            new("View", "Go to _end", () => SetTime(CurDuration, true), (Key.End, ModifierKeys.None)),
+            new("View", "Previous frame", () => SetTime(time - 1.0 / proj.Fps, true), (Key.Left, ModifierKeys.None)),
+            new("View", "Next frame", () => SetTime(time + 1.0 / proj.Fps, true), (Key.Right, ModifierKeys.None)),
+            new("View", "Back 10 frames", () => SetTime(time - 10.0 / proj.Fps, true), (Key.Left, ModifierKeys.Shift)),
+            new("View", "Forward 10 frames", () => SetTime(time + 10.0 / proj.Fps, true), (Key.Right, ModifierKeys.Shift)),
+            Sep("View"),
+            new("View", "Add / remove _marker", ToggleMarker, (Key.M, ModifierKeys.None)),
+            new("View", "Set work area start", () => SetWorkArea(true), (Key.B, ModifierKeys.None)),
+            new("View", "Set work area end", () => SetWorkArea(false), (Key.N, ModifierKeys.None)),
+            new("View", "Reset work area", ResetWorkArea, (Key.B, ModifierKeys.Control | ModifierKeys.Alt)),
+            Sep("View"),
+            new("View", "Previous _keyframe", () => JumpKey(-1), (Key.J, ModifierKeys.None)),
+            new("View", "Next k_eyframe", () => JumpKey(1), (Key.K, ModifierKeys.None)),
+            new("View", "Go to layer _in point", () => { if (selected != null) SetTime(selected.InPoint, true); }, (Key.I, ModifierKeys.None)),
+            new("View", "Go to layer _out point", () => { if (selected != null) SetTime(selected.OutPoint, true); }, (Key.O, ModifierKeys.None)),
+            Sep("View"),
+            new("View", "_Graph Editor", ToggleGraph, (Key.F3, ModifierKeys.Shift)),
+            new("View", "Ca_mera tool", ToggleCameraTool, (Key.C, ModifierKeys.None)),
+            new("View", "Timeline zoom _in", () => Zoom(1.25), (Key.OemPlus, ModifierKeys.Control), (Key.Add, ModifierKeys.Control)),
+            new("View", "Timeline zoom _out", () => Zoom(0.8), (Key.OemMinus, ModifierKeys.Control), (Key.Subtract, ModifierKeys.Control)),
+            Sep("View"),
+            new("View", "Show _grid", () => ToggleOverlay("grid"), (Key.OemQuotes, ModifierKeys.Control)),
+            new("View", "Show safe _areas", () => ToggleOverlay("safe"), (Key.OemQuotes, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("View", "Transparency _checkerboard", () => ToggleOverlay("checker"), (Key.B, ModifierKeys.Control | ModifierKeys.Shift)),
+            new("View", "Toggle keyframe _easing", () => SmoothCheck.IsChecked = !SmoothCheck.IsChecked.GetValueOrDefault(), (Key.G, ModifierKeys.None)),
+
+            // ------------------------------------------------------ Plugins
+            new("Plugins", "Plugin _Manager...", ShowPluginManager, (Key.M, ModifierKeys.Control | ModifierKeys.Alt)),
+            new("Plugins", "_Ease & Flow...", ShowEaseFlow, (Key.E, ModifierKeys.Control | ModifierKeys.Alt)),
+
+            // ---------------------------------------------------------- Help
+            new("Help", "_Keyboard shortcuts", ShowShortcuts, (Key.F1, ModifierKeys.None)),
+            new("Help", "_Settings...", () => { new SettingsWindow(this).ShowDialog(); FocusEditor(); }, (Key.OemComma, ModifierKeys.Control)),
+            new("Help", "Check for _updates...", async () =>
+            {
+                var info = await Updates.CheckAsync();
+                if (info == null)
+                    Dlg.Info(this, "Couldn't check for updates", "MEditor couldn't reach updates.example. Check your internet connection.");
+                else if (Updates.IsNewer(info.Version))
+                    Updates.Offer(this, info);
+                else
+                    Dlg.Info(this, "You're up to date", "MEditor 2026 1.0 is the latest version.");
+            }),
+            Sep("Help"),
+            new("Help", "Customer Support: _Fix something...", () =>
+                Support.ReportProblem(this, $"Project: {ProjectName}, {Cur.Count} layers at {Fmt(time)} s")),
+            new("Help", "Customer Support: Send _feedback...", () => Support.SendFeedback(this)),
+        };
+
+        // build the WPF menus from this list
+        var menus = new Dictionary<string, MenuItem>
+        {
+            ["File"] = FileMenu, ["Edit"] = EditMenu, ["Layer"] = LayerMenu,
+            ["View"] = ViewMenu, ["Plugins"] = PluginsMenu, ["Help"] = HelpMenu
+        };
+        foreach (var m in menus.Values) m.Items.Clear();
+        foreach (var c in cmds)
+        {
+            var parent = menus[c.Menu];
+            if (c.IsSeparator) { parent.Items.Add(new Separator()); continue; }
+            var mi = new MenuItem
+            {
+                Header = c.Header,
+                InputGestureText = c.Keys.Length > 0 ? Gesture(c.Keys[0].Item1, c.Keys[0].Item2) : ""
+            };
+            mi.Click += (_, _) => c.Run();
+            parent.Items.Add(mi);
+        }
+
+        FillPluginsMenu();
+    }
+}
