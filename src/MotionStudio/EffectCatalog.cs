@@ -378,3 +378,11 @@ public static class EffectCatalog
     public static bool HasColor2(EffectType t) => Info(t).Color2 != null;
     public static string DefaultColor(EffectType t) => Info(t).Color ?? "#FFFFFFFF";
 }
+
+/// <summary>One effect parameter: its name, default, scrub step and range (unbounded when left out).</summary>
+public record ParamDef(string Name, double Default, double Step, double Min = -1e9, double Max = 1e9);
+
+/// <summary>A catalog entry: the effect's name, category, description and parameters, its colours
+/// (null when it has none) and whether WPF renders it on the GPU.</summary>
+public record EffectInfo(EffectType Type, string Name, string Category, string Description, ParamDef[] Params,
+                         string? Color = null, bool Gpu = false, string? Color2 = null);
