@@ -473,3 +473,15 @@ public class HomeWindow : Window
         main.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = view };
     }
 }
+
+/// <summary>What the Home screen chose: "blank" (a new project of the given size), "open" or
+/// "recover" (the file at Path); anything else opens the demo project.</summary>
+public class StartChoice
+{
+    public string Kind { get; set; } = "demo";
+    public string? Path { get; set; }
+    public int Width { get; set; } = 1920;
+    public int Height { get; set; } = 1080;
+    public double Fps { get; set; } = 30;
+    public double Duration { get; set; } = 10;
+}

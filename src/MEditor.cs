@@ -175,4 +175,151 @@ public partial class MainWindow : Window
 
         FillPluginsMenu();
     }
+
+    // ---------------------------------------------------------- Plugins
+    /// <summary>After the Plugin Manager and Ease &amp; Flow entries: one submenu per enabled effect suite.</summary>
+    void FillPluginsMenu()
+    {
+        int keep = cmds.Count(c => c.Menu == "Plugins");
+        while (PluginsMenu.Items.Count > keep) PluginsMenu.Items.RemoveAt(keep);
+        var suites = Plugins.All.Where(s => s.Effects.Length > 0 && Plugins.IsEnabled(s)).ToList();
+        if (suites.Count > 0) PluginsMenu.Items.Add(new Separator());
+        foreach (var suite in suites)
+        {
+            var sub = new MenuItem { Header = suite.Name, ToolTip = suite.Tagline, Icon = Glyph(suite.Glyph, 12, B(Hex(suite.Color))) };
+            foreach (var type in suite.Effects)
+            {
+                var t = type;
+                var item = new MenuItem { Header = EffectCatalog.DisplayName(t), ToolTip = EffectCatalog.Info(t).Description };
+                item.Click += (_, _) => AddEffect(t);
+                sub.Items.Add(item);
+            }
+            PluginsMenu.Items.Add(sub);
+        }
+    }
+
+    /// <summary>Lists every suite with an on/off switch; a change rebuilds the effects menu, browser and Plugins menu.</summary>
+    void ShowPluginManager()
+    {
+        var list = new StackPanel { Margin = new Thickness(18, 14, 18, 18) };
+        var win = new Window
+        {
+            Title = "Plugin Manager", Owner = this, Width = 620, Height = 700, ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Res("Panel"), Foreground = Res("Fg"),
+            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"), FontSize = 12.5, Icon = Ui.AppIcon,
+            Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list }
+        };
+        DarkChrome.Apply(win);
+        foreach (var suite in Plugins.All)
+        {
+            var s = suite;
+            var color = Hex(s.Color);
+            var head = new DockPanel();
+            var on = new CheckBox { Content = "On", IsChecked = Plugins.IsEnabled(s), VerticalAlignment = VerticalAlignment.Top, ToolTip = "Turn this suite on or off" };
+            on.Click += (_, _) =>
+            {
+                Plugins.SetEnabled(s, on.IsChecked == true);
+                FillEffectMenu(FxMenu, true);
+                BuildFxBrowser();
+                FillPluginsMenu();
+                Status($"{s.Name} {(on.IsChecked == true ? "on" : "off")}");
+            };
+            DockPanel.SetDock(on, Dock.Right);
+            head.Children.Add(on);
+            if (s.Tool == "flow")
+            {
+                var open = new Button { Content = "Open", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Top };
+                open.Click += (_, _) => ShowEaseFlow();
+                DockPanel.SetDock(open, Dock.Right);
+                head.Children.Add(open);
+            }
+            var icon = Glyph(s.Glyph, 20, B(color));
+            icon.Width = 34; icon.VerticalAlignment = VerticalAlignment.Top;
+            DockPanel.SetDock(icon, Dock.Left);
+            head.Children.Add(icon);
+            var text = new StackPanel { Margin = new Thickness(8, 0, 8, 0) };
+            text.Children.Add(new TextBlock { Text = s.Name, FontSize = 14, FontWeight = FontWeights.SemiBold });
+            text.Children.Add(new TextBlock { Text = s.Tagline, Foreground = B(color) });
+            text.Children.Add(new TextBlock { Text = s.Description, Foreground = Res("FgDim"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
+            if (s.Effects.Length > 0)
+                text.Children.Add(new TextBlock { Text = string.Join("  ·  ", s.Effects.Select(EffectCatalog.DisplayName)), FontSize = 11, Foreground = Res("FgDim"), Opacity = 0.8, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
+            head.Children.Add(text);
+            list.Children.Add(new Border
+            {
+                Background = Res("Panel2"), BorderBrush = Res("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(12), Margin = new Thickness(0, 0, 0, 8), Child = head
+            });
+        }
+        win.ShowDialog();
+        FocusEditor();
+    }
+
+    /// <summary>The Ease &amp; Flow tool window (one at a time): a click applies that curve to the keyframes.</summary>
+    void ShowEaseFlow()
+    {
+        if (easeFlowWin != null) { easeFlowWin.Activate(); return; }
+        var grid = new WrapPanel { Margin = new Thickness(10) };
+        foreach (var curve in EaseCurves)
+        {
+            var e = curve;
+            var pts = new System.Windows.Media.PointCollection();
+            for (int i = 0; i <= 40; i++)
+            {
+                double u = i / 40.0, a = 3 * (1 - u) * (1 - u) * u, b2 = 3 * (1 - u) * u * u, c = u * u * u;
+                pts.Add(new Point(8 + 64 * (a * e.X1 + b2 * e.X2 + c), 18 + 44 * (1 - (a * e.Y1 + b2 * e.Y2 + c))));
+            }
+            var canvas = new Canvas { Width = 80, Height = 80 };
+            canvas.Children.Add(new System.Windows.Shapes.Rectangle { Width = 64, Height = 44, Stroke = Res("Line"), StrokeThickness = 1 });
+            Canvas.SetLeft(canvas.Children[0], 8); Canvas.SetTop(canvas.Children[0], 18);
+            canvas.Children.Add(new System.Windows.Shapes.Polyline { Points = pts, Stroke = Res("Accent"), StrokeThickness = 2 });
+            var content = new StackPanel();
+            content.Children.Add(canvas);
+            content.Children.Add(new TextBlock { Text = e.Name, HorizontalAlignment = HorizontalAlignment.Center, FontSize = 11 });
+            var b = new Button { Content = content, Style = (Style)FindResource("ListButton"), Margin = new Thickness(3), Width = 96,
+                ToolTip = $"cubic-bezier({Fmt(e.X1)}, {Fmt(e.Y1)}, {Fmt(e.X2)}, {Fmt(e.Y2)})" };
+            b.Click += (_, _) => ApplyEase(e);
+            grid.Children.Add(b);
+        }
+        easeFlowWin = new Window
+        {
+            Title = "Ease & Flow", Owner = this, Width = 460, SizeToContent = SizeToContent.Height, ShowInTaskbar = false,
+            ResizeMode = ResizeMode.NoResize, Background = Res("Panel"), Foreground = Res("Fg"), Icon = Ui.AppIcon,
+            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"), Content = grid
+        };
+        DarkChrome.Apply(easeFlowWin);
+        easeFlowWin.Closed += (_, _) => easeFlowWin = null;
+        easeFlowWin.Show();
+    }
+
+    /// <summary>Makes the picked keys Bezier with the curve's handles, choosing keys the way SetInterp does:
+    /// the Graph Editor's key, else the selected layers' keys at the playhead, else all their keys.</summary>
+    void ApplyEase((string Name, double X1, double Y1, double X2, double Y2) e)
+    {
+        var targets = new List<(AnimProp P, Keyframe K)>();
+        if (graphOn && gKey != null && GraphCurrent(out _, out _) is AnimProp gp) targets.Add((gp, gKey));
+        else
+        {
+            var all = SelectedLayers().SelectMany(l => l.AllProps()).SelectMany(p => p.Keys.Select(k => (p, k))).ToList();
+            var atPlayhead = all.Where(x => Math.Abs(x.k.Time - time) <= Tol).ToList();
+            targets = atPlayhead.Count > 0 ? atPlayhead : all;
+        }
+        if (targets.Count == 0) { Status(selected == null ? "Select a layer first." : "That layer has no keyframes yet."); return; }
+        foreach (var (p, k) in targets)
+        {
+            k.Interp = KeyInterp.Bezier;
+            k.OutX = e.X1; k.OutY = e.Y1;
+            int i = p.Keys.IndexOf(k);
+            if (i + 1 < p.Keys.Count) { p.Keys[i + 1].InX = e.X2; p.Keys[i + 1].InY = e.Y2; }
+        }
+        AfterEdit();
+        Status($"{e.Name}: {targets.Count} keyframe{(targets.Count == 1 ? "" : "s")}");
+    }
+}
+
+
+/// <summary>One entry of the command table: its menu, header (with access key), action and shortcuts.
+/// A header of "-" is a separator.</summary>
+public record Cmd(string Menu, string Header, Action Run, params (Key, ModifierKeys)[] Keys)
+{
+    public bool IsSeparator => Header == "-";
 }

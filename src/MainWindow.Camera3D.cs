@@ -250,4 +250,38 @@ public partial class MainWindow
         AnimRow("Rotation X", l.P("Rotation X", 0), null);
         AnimRow("Rotation Y", l.P("Rotation Y", 0), null);
     }
+
+    /// <summary>Inspector rows of camera and light layers, from the properties NewCamera and NewLight create
+    /// and Renderer.Build3D reads.</summary>
+    void CameraLightRows(Layer l)
+    {
+        if (l.Type == LayerType.Camera)
+        {
+            Section("Camera");
+            foreach (var n in new[] { "Position X", "Position Y", "Position Z", "Point of Interest X", "Point of Interest Y", "Point of Interest Z", "Zoom", "Rotation" })
+                AnimRow(n, l.P(n, n == "Zoom" ? Renderer.DefaultZoom(CurW) : 0), n == "Zoom" ? new ParamDef(n, Renderer.DefaultZoom(CurW), 1, 1, 1e6) : null);
+            return;
+        }
+        Section("Light");
+        var kinds = new WrapPanel();
+        foreach (var k in Enum.GetValues<LightKind>())
+        {
+            var b = new Button { Content = k.ToString(), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(0, 1, 3, 1), FontSize = 11.5,
+                Style = l.Light == k ? (Style)FindResource("AccentButton") : (Style)FindResource(typeof(Button)) };
+            b.Click += (_, _) => { l.Light = k; AfterEdit(); };
+            kinds.Children.Add(b);
+        }
+        Row("Kind", kinds);
+        Row("Color", ColorField(l.ColorHex, v => { l.ColorHex = v; UpdatePreview(); }));
+        AnimRow("Intensity", l.P("Intensity", 100), new ParamDef("Intensity", 100, 1, 0, 1000));
+        if (l.Light != LightKind.Ambient)
+            foreach (var n in new[] { "Position X", "Position Y", "Position Z" }) AnimRow(n, l.P(n, 0), null);
+        if (l.Light is LightKind.Spot or LightKind.Parallel)
+            foreach (var n in new[] { "Point of Interest X", "Point of Interest Y", "Point of Interest Z" }) AnimRow(n, l.P(n, 0), null);
+        if (l.Light == LightKind.Spot)
+        {
+            AnimRow("Cone Angle", l.P("Cone Angle", 90), new ParamDef("Cone Angle", 90, 1, 1, 179));
+            AnimRow("Cone Feather", l.P("Cone Feather", 50), new ParamDef("Cone Feather", 50, 1, 0, 100));
+        }
+    }
 }

@@ -105,8 +105,8 @@ public partial class MainWindow
         {
             int w = CurW, h = CurH;
             var canvas = compPath.Count == 0
-                ? Renderer.BuildCanvas(proj.Layers, w, h, time, proj.Fps)
-                : Renderer.BuildCanvas(Cur, w, h, time, proj.Fps);
+                ? Renderer.BuildCanvas(proj.Layers, w, h, time, proj.Fps, null)
+                : Renderer.BuildCanvas(Cur, w, h, time, proj.Fps, null);
             canvas.Measure(new Size(w, h));
             canvas.Arrange(new Rect(0, 0, w, h));
             canvas.UpdateLayout();
@@ -118,5 +118,20 @@ public partial class MainWindow
             Status("Saved frame to " + d.FileName + " (transparent where nothing is drawn)");
         }
         catch (Exception e) { Dlg.Error(this, "Couldn't save the frame", e.Message); }
+    }
+
+    /// <summary>A guide line on the overlay.</summary>
+    void Mc(double x1, double y1, double x2, double y2, Media.Color c, double thickness) =>
+        Overlay.Children.Add(new System.Windows.Shapes.Line
+            { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = new Media.SolidColorBrush(c), StrokeThickness = thickness });
+
+    /// <summary>A rectangle outline on the overlay.</summary>
+    void Mr(double x, double y, double w, double h, Media.Color c, double thickness)
+    {
+        var r = new System.Windows.Shapes.Rectangle
+            { Width = Math.Max(0, w), Height = Math.Max(0, h), Stroke = new Media.SolidColorBrush(c), StrokeThickness = thickness };
+        Canvas.SetLeft(r, x);
+        Canvas.SetTop(r, y);
+        Overlay.Children.Add(r);
     }
 }

@@ -40,8 +40,8 @@ public partial class MainWindow : Window
         multi.Clear();
         foreach (var c in comp.Children.Skip(1)) multi.Add(c);   // keep them all selected after the release
         if (comp.Effects.Count > 0 || comp.AllProps().Any(p => p.Keys.Count > 0)
-            || Math.Abs(comp.V("Scale") - 100) > 0.01 || Math.Abs(comp.V("Rotation")) > 0.01
-            || Math.Abs(comp.V("Opacity") - 100) > 0.01) lostEditsToo = true;   // transform does not bake
+            || Math.Abs(comp.V("Scale", time) - 100) > 0.01 || Math.Abs(comp.V("Rotation", time)) > 0.01
+            || Math.Abs(comp.V("Opacity", time) - 100) > 0.01) lostEditsToo = true;   // transform does not bake
         RefreshAll();
         Status(lostEditsToo
             ? $"Released \"{comp.Name}\". Its own transform/effects were dropped (Ctrl+Z to undo)."
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         {
             if (done) return; done = true;
             string t = edit.Text.Trim();
-            if (keep && t.Length > 0 && t != l.Name) { l.Name = t; MarkDirty(); }
+            if (keep && t.Length > 0 && t != l.Name) { l.Name = t; Checkpoint(); }
             RefreshTimeline(); CenterPreview();
         }
         edit.KeyDown += (_, e) => { if (e.Key == Key.Enter) Commit(true); else if (e.Key == Key.Escape) Commit(false); };
@@ -107,11 +107,11 @@ public partial class MainWindow : Window
             b.Click += (_, _) => run();
             bar.Children.Add(b);
         }
-        EaseBtn("Easy Ease", "Smooth in and out of the selected keyframe (F9)", EaseSelected);
-        EaseBtn("Ease In", "Slow down into the selected keyframe", PresetIn);
-        EaseBtn("Ease Out", "Start slowly out of the selected keyframe", PresetOut);
-        EaseBtn("Linear", "Constant speed (Shift+F9)", HandleZero);
-        EaseBtn("Hold", "Jump to the next value (Ctrl+Alt+H)", HoldKeyframe);
+        EaseBtn("Easy Ease", "Smooth in and out of the selected keyframe (F9)", () => GraphEase(true, true));
+        EaseBtn("Ease In", "Slow down into the selected keyframe", () => GraphEase(true, false));
+        EaseBtn("Ease Out", "Start slowly out of the selected keyframe", () => GraphEase(false, true));
+        EaseBtn("Linear", "Constant speed (Shift+F9)", () => GraphInterp(KeyInterp.Linear));
+        EaseBtn("Hold", "Jump to the next value (Ctrl+Alt+H)", () => GraphInterp(KeyInterp.Hold));
         EaseBtn("Fit", "Fit the curve to the view", () => DrawGraph(fit: true));
         graphHint = new TextBlock { Foreground = Res("FgDim"), FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0),
             Text = "Drag keyframes and handles  ·  double-click the curve to add a key  ·  Delete removes the selected key" };
@@ -227,4 +227,7 @@ public partial class MainWindow : Window
         return (m < 1.5 ? 1 : m < 3 ? 2 : m < 7 ? 5 : 10) * mag;
     }
     private void GPut(UIElement e, double x, double y) { Canvas.SetLeft(e, x); Canvas.SetTop(e, y); graph.Children.Add(e); }
+
+    /// <summary>Redraws the preview with its selection frame (after an inline rename).</summary>
+    private void CenterPreview() => UpdatePreview();
 }

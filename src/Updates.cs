@@ -62,7 +62,7 @@ public static class Updates
         if (Dlg.Confirm(owner,
                 $"MEditor {info.Version} is available",
                 (info.Notes.Length > 0 ? info.Notes + "\n\n" : "") + $"You have version 1.0. Download the new installer now?",
-                "Download", destructive: false))
+                "Download", danger: false))
         {
             try { Process.Start(new ProcessStartInfo(info.Url) { UseShellExecute = true }); }
             catch { }

@@ -267,7 +267,7 @@ public partial class MainWindow : Window
             if (recovering)
             {
                 // Edits live in the autosave; the human name comes from the record
-                var name = ProjectFiles.ListAutoSaves().FirstOrDefault(a => a.Path == c.Path).Name;
+                var name = ProjectFiles.ListAutoSaves().FirstOrDefault(a => a.File == c.Path).Origin;
                 currentPath = name;
                 autosavePath = c.Path;
             }
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
     private void ShowHome()
     {
         if (playing) TogglePlay();
-        var win = new HomeWindow(ffmpegFound, embedded: true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var win = new HomeWindow(ffmpegFound, canCancel: true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         win.ShowDialog();
         if (win.Result == null) return;
         if (!ConfirmDiscard("leaving this project")) return;
@@ -569,8 +569,8 @@ public partial class MainWindow : Window
         bool Match(string name, string desc) => q.Length == 0
             || name.ToLowerInvariant().Contains(q.ToLowerInvariant()) || desc.ToLowerInvariant().Contains(q.ToLowerInvariant());
 
-        AddUserPresetsToBrowser(Match, withGap: q.Length > 0);
-        AddAnimationsToBrowser(Match, withGap: q.Length > 0);
+        AddUserPresetsToBrowser(Match, searching: q.Length > 0);
+        AddAnimationsToBrowser(Match, searching: q.Length > 0);
 
         foreach (var cat in EffectCatalog.Categories)
         {

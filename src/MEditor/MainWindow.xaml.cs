@@ -129,9 +129,10 @@ public partial class MainWindow : Window
 	// ════════════════════════════════ Graph editor ════════════════════════════════
 
 	/// <summary>Draws the value graph: time and value rulers, the curve, the playhead, the selected key's bezier handles, the key diamonds and a readout.</summary>
-	private void DrawGraph()
+	private void DrawGraph(bool fit = false)
 	{
 		if (!graphOn || graph is null) return;
+		if (fit) gRangeValid = false;   // a fitted draw recomputes the value range
 		BuildGraphList();
 		graph.Children.Clear();
 		var w = graph.ActualWidth; var h = graph.ActualHeight;

@@ -39,7 +39,7 @@ public partial class MainWindow {
         var dlg = new FormWindow("Save as preset",
             $"Save the look and motion of \"{src.Name}\" so you can apply it to any layer with one click.",
             "\uE734", Color.FromRgb(0xF4, 0x72, 0xB6), "Save preset");
-        var name = dlg.AddField("Preset name", $"{src.Name} look", placeholder: "e.g. Neon title pop");
+        var name = dlg.AddField("Preset name", $"{src.Name} look", hint: "e.g. Neon title pop");
         var withFx   = dlg.AddCheck($"Effects ({src.Effects.Count}{(fxKeys > 0 ? $", {fxKeys} animated values" : "")})",
                                     src.Effects.Count > 0, src.Effects.Count > 0);
         var withKeys = dlg.AddCheck($"Animation ({moves} keyframe{(moves == 1 ? "" : "s")} on position, scale, rotation, opacity…)",

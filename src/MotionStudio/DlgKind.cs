@@ -68,4 +68,23 @@ namespace MotionStudio
         Luma,
         LumaInverted
     }
+
+    /// <summary>What a mouse drag in the graph editor moves.</summary>
+    public enum GDrag
+    {
+        None,
+        Scrub,
+        Key,
+        OutHandle,
+        InHandle
+    }
+
+    /// <summary>What a mouse drag on the timeline does.</summary>
+    public enum DragMode
+    {
+        None,
+        Scrub,
+        Move,
+        TrimOut
+    }
 }

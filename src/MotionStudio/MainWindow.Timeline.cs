@@ -250,7 +250,7 @@ public partial class MainWindow
 					MatteMode.Luma => "Use the brightness of the layer above as the mask",
 					_ => "Use the inverted brightness of the layer above as the mask",
 				} };
-			b.Click += (_, _) => { l.Matte = m; RefreshTimeline(); ApplyPropertyPanel(); UpdatePreview(); };
+			b.Click += (_, _) => { l.Matte = m; RefreshTimeline(); RefreshProps(); UpdatePreview(); };
 			matteRow.Children.Add(b);
 		}
 		Row("Track matte", matteRow);
@@ -260,7 +260,7 @@ public partial class MainWindow
 	// corners for rect shapes and gradient panels
 	private void ShapeRows(Layer l)
 	{
-		if (l.Type is not (LayerType.Shape or LayerType.Gradient or LayerType.ShapeStar or LayerType.ShapePolygon)) return;
+		if (l.Type is not (LayerType.Solid or LayerType.Gradient or LayerType.Ellipse or LayerType.Polygon)) return;
 		var sp = new DockPanel();
 		var sb = Box(Fmt(l.StrokeWidth), v => { if (Num(v, out var n)) { l.StrokeWidth = Math.Clamp(n, 0, 500); UpdatePreview(); } }, 52);
 		sb.ToolTip = "Outline width in pixels (0 = no outline)";
@@ -268,7 +268,7 @@ public partial class MainWindow
 		sp.Children.Add(sb);
 		sp.Children.Add(ColorField(l.StrokeHex, v => { l.StrokeHex = v; UpdatePreview(); }));
 		Row("Stroke", sp);
-		if (l.Type is LayerType.Shape or LayerType.Gradient)
+		if (l.Type is LayerType.Solid or LayerType.Gradient)
 			Row("Corner radius", Box(Fmt(l.CornerRadius), v => { if (Num(v, out var n)) { l.CornerRadius = Math.Clamp(n, 0, 5000); UpdatePreview(); } }, 74));
 	}
 
@@ -281,5 +281,23 @@ public partial class MainWindow
 		RenderTitle.Text = title; RenderSub.Text = sub; RenderInfo.Text = "Starting…";
 		RenderFill.Width = 0; RenderThumb.Source = null; RenderPanel.Visibility = Visibility.Visible;
 		RenderPanel.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
+	}
+
+	// A small on/off switch for the Switches row
+	private Button Toggle(string label, bool on, Action<bool> set, string tip)
+	{
+		var b = new Button { Content = label, Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(0, 1, 3, 1), FontSize = 11.5,
+			Style = on ? (Style)FindResource("AccentButton") : (Style)FindResource(typeof(Button)), ToolTip = tip };
+		b.Click += (_, _) => { set(!on); AfterEdit(); };
+		return b;
+	}
+
+	// The label colour of every selected layer
+	private void SetLabel(int index)
+	{
+		foreach (var l in SelectedLayers()) l.Label = index;
+		RefreshTimeline();
+		RefreshProps();
+		Checkpoint();
 	}
 }

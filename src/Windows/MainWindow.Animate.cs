@@ -16,7 +16,6 @@ public partial class MainWindow : Window {
     bool showGrid;
     bool showSafe;
     bool showChecker;
-    static Brush? checker;
     bool camTool;
     bool camDrag;
     Point camLast;
@@ -62,7 +61,6 @@ public partial class MainWindow : Window {
     bool pvMoved;
     Point pvStart;
     Rectangle? hoverRect;
-    bool cancelRender;
     List<UserPreset>? userPresets;
 
     async Task EnsureAiModel() {

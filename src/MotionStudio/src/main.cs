@@ -87,7 +87,7 @@ namespace MotionStudio
                 else if (layer.Type == LayerType.Video && Directory.Exists(src))
                 {
                     Directory.CreateDirectory(mediaDir);
-                    string framesDir = Path.Combine(mediaDir, SafeName(layer.Name) + " frames " + Guid.NewGuid().ToString("N").Substring(0, 6));
+                    string framesDir = Path.Combine(mediaDir, UserPreset.SafeName(layer.Name) + " frames " + Guid.NewGuid().ToString("N").Substring(0, 6));
                     Directory.CreateDirectory(framesDir);
                     foreach (string file in Directory.GetFiles(src))
                         File.Copy(file, Path.Combine(framesDir, Path.GetFileName(file)), true);
@@ -148,7 +148,7 @@ namespace MotionStudio
 
         private static void Backup(string path)
         {
-            if (KeepBackups <= 0)
+            if (AppSettings.Current.KeepBackups <= 0)
                 return;
             try
             {
@@ -158,7 +158,7 @@ namespace MotionStudio
                 File.Copy(path, Path.Combine(dir, $"{stem} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.msproj"), true);
                 var stale = Directory.GetFiles(dir, stem + " ????-??-?? ??-??-??.msproj")
                     .OrderByDescending(f => f)
-                    .Skip(KeepBackups);
+                    .Skip(AppSettings.Current.KeepBackups);
                 foreach (string old in stale)
                     File.Delete(old);
             }
@@ -653,5 +653,98 @@ namespace MotionStudio
             Checkpoint();
             Status(on ? "Locked: can't be dragged in the preview or timeline." : "Unlocked");
         }
-    }
+
+        // ---- save, save as, increment, autosave ----
+        /// <summary>Saves to the project's file, or asks where when saving as or never saved.
+        /// Cancelling the dialog leaves the project dirty.</summary>
+        private void Save(bool saveAs)
+        {
+            string? path = currentPath;
+            if (saveAs || path == null)
+            {
+                path = AskProjectPath(ProjectName);
+                if (path == null) return;
+            }
+            SaveTo(path);
+        }
+
+        /// <summary>Writes a copy elsewhere; the open project keeps its own path.</summary>
+        private void SaveCopy()
+        {
+            string? path = AskProjectPath(ProjectName + " copy");
+            if (path != null) WriteProject(path, true);
+        }
+
+        /// <summary>Saves under the next free numbered name beside the current file and makes it the current one.</summary>
+        private void IncrementAndSave()
+        {
+            if (currentPath == null) { Save(true); return; }
+            string dir = Path.GetDirectoryName(currentPath) ?? "";
+            var m = System.Text.RegularExpressions.Regex.Match(Path.GetFileNameWithoutExtension(currentPath), @"^(.*) (\d+)$");
+            string stem = m.Success ? m.Groups[1].Value : Path.GetFileNameWithoutExtension(currentPath);
+            int n = m.Success ? int.Parse(m.Groups[2].Value) + 1 : 2;
+            string next;
+            while (File.Exists(next = Path.Combine(dir, $"{stem} {n}.msproj"))) n++;
+            SaveTo(next);
+        }
+
+        private string? AskProjectPath(string name)
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "MEditor project|*.msproj", FileName = name,
+                InitialDirectory = currentPath != null ? Path.GetDirectoryName(currentPath) : AppSettings.Current.DefaultProjectFolder
+            };
+            return dlg.ShowDialog(this) == true ? dlg.FileName : null;
+        }
+
+        private void SaveTo(string path)
+        {
+            Checkpoint();
+            if (!WriteProject(path, false)) return;
+            currentPath = path;
+            lastSavedAt = DateTime.Now;
+            ClearAutoSave();
+            MarkSaved();
+        }
+
+        /// <summary>Every AutosaveMinutes (0 = off) writes the dirty project to the autosave folder, with the
+        /// ".origin" note naming the project it came from (empty when never saved).</summary>
+        private void StartAutoSave()
+        {
+            int minutes = AppSettings.Current.AutosaveMinutes;
+            if (minutes <= 0) return;
+            autoTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
+            autoTimer.Tick += (_, _) =>
+            {
+                Checkpoint();
+                if (!Dirty) return;
+                try
+                {
+                    Directory.CreateDirectory(ProjectFiles.AutoSaveDir);
+                    autosavePath ??= Path.Combine(ProjectFiles.AutoSaveDir, Guid.NewGuid().ToString("N") + ".msproj");
+                    File.WriteAllText(autosavePath, Snap());
+                    File.WriteAllText(autosavePath + ".origin", currentPath ?? "");
+                }
+                catch { /* best-effort: the next tick tries again */ }
+            };
+            autoTimer.Start();
+        }
+
+        /// <summary>Removes the project's autosave once its work is saved or discarded.</summary>
+        private void ClearAutoSave()
+        {
+            if (autosavePath != null) ProjectFiles.DeleteAutoSave(autosavePath);
+            autosavePath = null;
+        }
+
+        /// <summary>The status bar's saved / unsaved note.</summary>
+        private void UpdateSaveIndicator()
+        {
+            SaveIndicator.Text = Dirty ? "● Unsaved changes"
+                : lastSavedAt is DateTime t ? $"Saved at {t:HH:mm}"
+                : currentPath == null ? "Not saved yet" : "Saved";
+            SaveIndicator.Foreground = Dirty ? Res("Key") : Res("FgDim");
+        }
+}
 }
