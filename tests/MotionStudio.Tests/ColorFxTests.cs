@@ -117,6 +117,7 @@ public class ColorFxTests
     [Theory]
     [InlineData(EffectType.LightLeak, 30, 25)]
     [InlineData(EffectType.LensFlare, 25, 25)]
+    [InlineData(EffectType.OpticalFlare, 30, 30)]
     public void LightIsBrightestAtItsPosition(EffectType type, double xPercent, double yPercent)
     {
         var px = Img.Run(Img.Solid(40, 40, 0x202020), 40, 40, Img.Fx(type));
