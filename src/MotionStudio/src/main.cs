@@ -692,8 +692,7 @@ namespace MotionStudio
         {
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
-                Filter = "MEditor project|*.msproj", FileName = name,
-                InitialDirectory = currentPath != null ? Path.GetDirectoryName(currentPath) : AppSettings.Current.DefaultProjectFolder
+                Filter = "MEditor project|*.msproj", FileName = name, InitialDirectory = AppSettings.Current.DefaultProjectFolder
             };
             return dlg.ShowDialog(this) == true ? dlg.FileName : null;
         }
