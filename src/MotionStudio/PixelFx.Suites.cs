@@ -5,15 +5,17 @@ public static partial class PixelFx
 {
     // ---------------- light buffers ----------------
 
-    /// <summary>The bright parts (premultiplied luma past the threshold, softly) as light in the given colour.</summary>
-    static float[] Bright(byte[] px, double threshold, Rgb tint)
+    /// <summary>The bright parts (premultiplied luma past the threshold, softly) as light in the given colour;
+    /// with excess, only by how far they pass the threshold.</summary>
+    static float[] Bright(byte[] px, double threshold, Rgb tint, bool excess = false)
     {
         var light = new float[px.Length];
         Parallel.For(0, (px.Length / 4 + 4095) / 4096, block =>
         {
             for (int i = block * 4096 * 4, end = Math.Min(px.Length, i + 4096 * 4); i < end; i += 4)
             {
-                double l = (0.299 * px[i + 2] + 0.587 * px[i + 1] + 0.114 * px[i]) / 255, k = l * Smooth(threshold, threshold + 0.15, l);
+                double l = (0.299 * px[i + 2] + 0.587 * px[i + 1] + 0.114 * px[i]) / 255;
+                double k = excess ? Math.Max(0, (l - threshold) / Math.Max(0.01, 1 - threshold)) : l * Smooth(threshold, threshold + 0.15, l);
                 light[i] = (float)(tint.B * k); light[i + 1] = (float)(tint.G * k); light[i + 2] = (float)(tint.R * k);
             }
         });
@@ -123,7 +125,7 @@ public static partial class PixelFx
                     b += src[j] * fall; g += src[j + 1] * fall; r += src[j + 2] * fall;
                 }
                 int o = (y * w + x) * 4;
-                rays[o] = (float)(b / n * 2); rays[o + 1] = (float)(g / n * 2); rays[o + 2] = (float)(r / n * 2);
+                rays[o] = (float)(b / n * 1.2); rays[o + 1] = (float)(g / n * 1.2); rays[o + 2] = (float)(r / n * 1.2);
             }
         });
         AddLight(px, rays, intensity);
@@ -132,7 +134,7 @@ public static partial class PixelFx
     /// <summary>Streaks out of every highlight: one arm per point, fading along its length.</summary>
     static void StarGlow(byte[] px, int w, int h, double length, double intensity, double threshold, int points, double angle, Rgb color)
     {
-        var src = Bright(px, threshold, color);
+        var src = Bright(px, threshold, color, excess: true);   // only true highlights sparkle
         var star = new float[px.Length];
         int n = Math.Clamp((int)length, 2, 64);
         // each arm as whole-pixel steps with their falloff, worked out once
@@ -148,14 +150,19 @@ public static partial class PixelFx
             {
                 double b = 0, g = 0, r = 0;
                 foreach (var arm in arms)
+                {
+                    // each arm carries the strongest highlight behind it, so wide bright areas don't pile up
+                    double ab = 0, ag = 0, ar = 0;
                     foreach (var (ax, ay, fall) in arm)
                     {
                         int sx = x - ax, sy = y - ay, j = (sy * w + sx) * 4;
                         if (sx < 0 || sy < 0 || sx >= w || sy >= h) break;
-                        b += src[j] * fall; g += src[j + 1] * fall; r += src[j + 2] * fall;
+                        ab = Math.Max(ab, src[j] * fall); ag = Math.Max(ag, src[j + 1] * fall); ar = Math.Max(ar, src[j + 2] * fall);
                     }
+                    b += ab; g += ag; r += ar;
+                }
                 int o = (y * w + x) * 4;
-                star[o] = (float)(b * 0.15); star[o + 1] = (float)(g * 0.15); star[o + 2] = (float)(r * 0.15);
+                star[o] = (float)(b * 0.22); star[o + 1] = (float)(g * 0.22); star[o + 2] = (float)(r * 0.22);
             }
         });
         AddLight(px, star, intensity);
