@@ -265,12 +265,7 @@ public partial class MainWindow
         Section("Light");
         var kinds = new WrapPanel();
         foreach (var k in Enum.GetValues<LightKind>())
-        {
-            var b = new Button { Content = k.ToString(), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(0, 1, 3, 1), FontSize = 11.5,
-                Style = l.Light == k ? (Style)FindResource("AccentButton") : (Style)FindResource(typeof(Button)) };
-            b.Click += (_, _) => { l.Light = k; AfterEdit(); };
-            kinds.Children.Add(b);
-        }
+            kinds.Children.Add(Toggle(k.ToString(), l.Light == k, _ => l.Light = k, $"{k} light"));
         Row("Kind", kinds);
         Row("Color", ColorField(l.ColorHex, v => { l.ColorHex = v; UpdatePreview(); }));
         AnimRow("Intensity", l.P("Intensity", 100), new ParamDef("Intensity", 100, 1, 0, 1000));

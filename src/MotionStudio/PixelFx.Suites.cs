@@ -10,14 +10,11 @@ public static partial class PixelFx
     static float[] Bright(byte[] px, double threshold, Rgb tint, bool excess = false)
     {
         var light = new float[px.Length];
-        Parallel.For(0, (px.Length / 4 + 4095) / 4096, block =>
+        EachPixel(px, i =>
         {
-            for (int i = block * 4096 * 4, end = Math.Min(px.Length, i + 4096 * 4); i < end; i += 4)
-            {
-                double l = (0.299 * px[i + 2] + 0.587 * px[i + 1] + 0.114 * px[i]) / 255;
-                double k = excess ? Math.Max(0, (l - threshold) / Math.Max(0.01, 1 - threshold)) : l * Smooth(threshold, threshold + 0.15, l);
-                light[i] = (float)(tint.B * k); light[i + 1] = (float)(tint.G * k); light[i + 2] = (float)(tint.R * k);
-            }
+            double l = (0.299 * px[i + 2] + 0.587 * px[i + 1] + 0.114 * px[i]) / 255;
+            double k = excess ? Math.Max(0, (l - threshold) / Math.Max(0.01, 1 - threshold)) : l * Smooth(threshold, threshold + 0.15, l);
+            light[i] = (float)(tint.B * k); light[i + 1] = (float)(tint.G * k); light[i + 2] = (float)(tint.R * k);
         });
         return light;
     }
@@ -25,14 +22,11 @@ public static partial class PixelFx
     /// <summary>Adds light (B, G, R per pixel, 1 = full) to the pixels; where there was nothing the light gives its own coverage.</summary>
     static void AddLight(byte[] px, float[] light, double gain)
     {
-        Parallel.For(0, (px.Length / 4 + 4095) / 4096, block =>
+        EachPixel(px, i =>
         {
-            for (int i = block * 4096 * 4, end = Math.Min(px.Length, i + 4096 * 4); i < end; i += 4)
-            {
-                double b = light[i] * gain * 255, g = light[i + 1] * gain * 255, r = light[i + 2] * gain * 255;
-                if (b <= 0 && g <= 0 && r <= 0) continue;
-                Write(px, i, Read(px, i) + new Px(b, g, r, Math.Max(b, Math.Max(g, r))));
-            }
+            double b = light[i] * gain * 255, g = light[i + 1] * gain * 255, r = light[i + 2] * gain * 255;
+            if (b <= 0 && g <= 0 && r <= 0) return;
+            Write(px, i, Read(px, i) + new Px(b, g, r, Math.Max(b, Math.Max(g, r))));
         });
     }
 
