@@ -257,6 +257,8 @@ public partial class MainWindow : Window
     /// <summary>The Ease &amp; Flow tool window (one at a time): a click applies that curve to the keyframes.</summary>
     void ShowEaseFlow()
     {
+        if (!Plugins.IsEnabled(Plugins.All.First(s => s.Tool == "flow")))
+        { Status("Ease & Flow is off. Turn it on in Plugins › Plugin Manager."); return; }
         if (easeFlowWin != null) { easeFlowWin.Activate(); return; }
         var grid = new WrapPanel { Margin = new Thickness(10) };
         foreach (var curve in EaseCurves)

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             if (done) return; done = true;
             string t = edit.Text.Trim();
             if (keep && t.Length > 0 && t != l.Name) { l.Name = t; Checkpoint(); }
-            RefreshTimeline(); CenterPreview();
+            RefreshTimeline(); RefreshProps(); CenterPreview();
         }
         edit.KeyDown += (_, e) => { if (e.Key == Key.Enter) Commit(true); else if (e.Key == Key.Escape) Commit(false); };
         edit.LostKeyboardFocus += (_, _) => Commit(true);

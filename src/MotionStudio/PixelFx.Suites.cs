@@ -164,8 +164,8 @@ public static partial class PixelFx
 
     // ---------------- MEditor Particles ----------------
 
-    /// <summary>A burst: each spark leaves the emitter within the first quarter of its life, flies out along
-    /// Direction ± Spread/2 (0 = up), falls with gravity and fades out.</summary>
+    /// <summary>A stream: each spark first leaves the emitter within the first quarter of its life and is born again
+    /// there every lifetime; it flies out along Direction ± Spread/2 (0 = up), falls with gravity and fades out.</summary>
     static void Particles(byte[] px, int w, int h, int count, double ex, double ey, double speed, double direction, double spread,
                           double gravity, double size, double life, Rgb color, double t)
     {
@@ -173,7 +173,8 @@ public static partial class PixelFx
         for (int i = 0; i < count; i++)
         {
             double lifeI = life * (0.6 + 0.4 * Hash(i, 1, 91)), age = t - life * 0.25 * Hash(i, 2, 91);
-            if (age < 0 || age >= lifeI) continue;
+            if (age < 0) continue;
+            age %= lifeI;
             double a = (direction + (Hash(i, 3, 91) - 0.5) * spread) * Math.PI / 180, v = speed * (0.4 + 0.6 * Hash(i, 4, 91));
             double x = ex + Math.Sin(a) * v * age, y = ey - Math.Cos(a) * v * age + 0.5 * gravity * age * age;
             double fade = 1 - age / lifeI;

@@ -76,13 +76,11 @@ public class SuiteFxTests
 
     // ---------------- Particles ----------------
 
-    [Theory]
-    [InlineData(0.5, true)]
-    [InlineData(10, false)]
-    public void ParticlesDrawOnlyWithinTheirLife(double t, bool visible)
+    [Fact]
+    public void ParticlesKeepEmittingLongAfterTheirLife()
     {
-        var px = Img.Run(new byte[N * N * 4], N, N, Img.Fx(EffectType.Particles, ("Count", 50), ("Speed", 20), ("Life", 2), ("Gravity", 0)), t);
-        Assert.Equal(visible, Sum(px) > 0);
+        var px = Img.Run(new byte[N * N * 4], N, N, Img.Fx(EffectType.Particles, ("Count", 50), ("Speed", 20), ("Life", 2), ("Gravity", 0)), 10);
+        Assert.True(Sum(px) > 0);
     }
 
     [Fact]

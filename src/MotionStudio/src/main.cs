@@ -745,5 +745,5 @@ namespace MotionStudio
                 : currentPath == null ? "Not saved yet" : "Saved";
             SaveIndicator.Foreground = Dirty ? Res("Key") : Res("FgDim");
         }
-}
+    }
 }
