@@ -16,7 +16,7 @@ namespace MotionStudio;
 public static class Updates
 {
     /// <summary>Where the version feed lives.</summary>
-    public const string FeedUrl = "http://updates.example/version.json";
+    public const string FeedUrl = "https://updates.example/version.json";
 
     public record Info(string Version, string Url, string Notes);
 
@@ -29,7 +29,7 @@ public static class Updates
             var doc = JsonDocument.Parse(await http.GetStringAsync(FeedUrl)).RootElement;
             return new Info(
                 doc.GetProperty("version").GetString() ?? "",
-                doc.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "http://updates.example/",
+                doc.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "https://updates.example/",
                 doc.TryGetProperty("notes", out var n) ? n.GetString() ?? "" : "");
         }
         catch { return null; }

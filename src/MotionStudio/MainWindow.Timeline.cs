@@ -250,7 +250,7 @@ public partial class MainWindow
 					MatteMode.Luma => "Use the brightness of the layer above as the mask",
 					_ => "Use the inverted brightness of the layer above as the mask",
 				} };
-			b.Click += (_, _) => { l.Matte = m; RefreshTimeline(); RefreshProps(); UpdatePreview(); };
+			b.Click += (_, _) => { l.Matte = m; AfterEdit(); };
 			matteRow.Children.Add(b);
 		}
 		Row("Track matte", matteRow);
