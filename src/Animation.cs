@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using System;
-
 namespace MotionStudio;
 
 public class Keyframe

@@ -1,8 +1,6 @@
-using System;
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace MotionStudio;

@@ -4,7 +4,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Runtime.InteropServices;
-using System;
 
 namespace MotionStudio;
 

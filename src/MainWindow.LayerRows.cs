@@ -1,8 +1,5 @@
-using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace MotionStudio;
 

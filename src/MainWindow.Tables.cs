@@ -1,16 +1,5 @@
-using System;
-using System.ComponentModel;
-using System.IO.Compression;
-using System.Runtime;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using Microsoft.Win32;
 
 namespace MotionStudio;
 

@@ -1,15 +1,11 @@
 // MainWindow.Timeline - the timeline panel: ruler, layer rows, clips, markers, keyframe rows and the playhead
-using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Microsoft.Win32;
 
 namespace MotionStudio;
 

@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 
 namespace MotionStudio;
