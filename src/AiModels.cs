@@ -73,8 +73,8 @@ public static class AiModels
             // Sample the image down to SxS and scale by the brightest sampled channel
             // before ImageNet normalisation.
             var t = new DenseTensor<float>(new[] { 1, 3, S, S });
-            float lift = 1e-6f;
-            var brightRef = new float[3, S, S];
+            float brightest = 1e-6f;
+            var sampled = new float[3, S, S];
             for (int y = 0; y < S; y++)
             {
                 int syPix = Math.Min(h - 1, (int)((y + 0.5) * h / S));
@@ -82,17 +82,17 @@ public static class AiModels
                 {
                     int sxPix = Math.Min(w - 1, (int)((x + 0.5) * w / S));
                     int i = (syPix * w + sxPix) * 4;
-                    brightRef[0, y, x] = px[i + 2];
-                    brightRef[1, y, x] = px[i + 1];
-                    brightRef[2, y, x] = px[i];
-                    lift = Math.Max(lift, Math.Max(px[i + 2], Math.Max(px[i + 1], px[i])));
+                    sampled[0, y, x] = px[i + 2];
+                    sampled[1, y, x] = px[i + 1];
+                    sampled[2, y, x] = px[i];
+                    brightest = Math.Max(brightest, Math.Max(px[i + 2], Math.Max(px[i + 1], px[i])));
                 }
             }
             float[] mean = { 0.485f, 0.456f, 0.406f }, std = { 0.229f, 0.224f, 0.225f };
             for (int c = 0; c < 3; c++)
                 for (int y = 0; y < S; y++)
                     for (int x = 0; x < S; x++)
-                        t[0, c, y, x] = (brightRef[c, y, x] / lift - mean[c]) / std[c];
+                        t[0, c, y, x] = (sampled[c, y, x] / brightest - mean[c]) / std[c];
             string input = session.InputMetadata.Keys.First();
             var small = new float[S * S];
             lock (gate)

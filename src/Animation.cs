@@ -15,12 +15,12 @@ public class Keyframe
     public static double Bezier(double u, double x1, double y1, double x2, double y2)
     {
         // Parametric find t where Bx(t)=u (bisection), then return By(t).
-        double Cord(double t, double p1, double p2) =>
+        double Coord(double t, double p1, double p2) =>
             3 * (1 - t) * (1 - t) * t * p1 + 3 * (1 - t) * t * t * p2 + t * t * t;
         x1 = Math.Clamp(x1, 0, 1); x2 = Math.Clamp(x2, 0, 1);
         double lo = 0, hi = 1, t = u;
-        for (int i = 0; i < 30; i++) { t = (lo + hi) / 2; if (Cord(t, x1, x2) < u) lo = t; else hi = t; }
-        return Cord(t, y1, y2);
+        for (int i = 0; i < 30; i++) { t = (lo + hi) / 2; if (Coord(t, x1, x2) < u) lo = t; else hi = t; }
+        return Coord(t, y1, y2);
     }
 }
 

@@ -71,9 +71,9 @@ public class HomeWindow : Window
         side.Children.Add(brand);
 
         var actions = new StackPanel();
-        var as_ = AppSettings.Current;
-        actions.Children.Add(SideButton("\uE710", "New project", $"{as_.NewWidth} × {as_.NewHeight}, {as_.NewFps:0.##} fps  (Ctrl+N)", true, () =>
-            Pick(new StartChoice { Kind = "blank", Width = as_.NewWidth, Height = as_.NewHeight, Fps = as_.NewFps, Duration = Duration() })));
+        var settings = AppSettings.Current;
+        actions.Children.Add(SideButton("\uE710", "New project", $"{settings.NewWidth} × {settings.NewHeight}, {settings.NewFps:0.##} fps  (Ctrl+N)", true, () =>
+            Pick(new StartChoice { Kind = "blank", Width = settings.NewWidth, Height = settings.NewHeight, Fps = settings.NewFps, Duration = Duration() })));
         actions.Children.Add(SideButton("\uE8E5", "Open project…", "Open a .msproj file  (Ctrl+O)", false, OpenFile));
         actions.Children.Add(SideButton("\uE768", "Open demo project", "A small animated example to explore", false, () => Pick(new StartChoice { Kind = "demo" })));
         DockPanel.SetDock(actions, Dock.Top);

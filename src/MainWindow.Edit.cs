@@ -281,9 +281,9 @@ public partial class MainWindow : Window
 
     private void JumpKey(int dir)
     {
-        var en = new List<Layer>();
-        if (selected == null) { en = Cur; } else { en.Add(selected); }
-        var keys = en.SelectMany(l => l.AllProps()).SelectMany(p => p.Keys).Select(k => k.Time)
+        var layers = new List<Layer>();
+        if (selected == null) { layers = Cur; } else { layers.Add(selected); }
+        var keys = layers.SelectMany(l => l.AllProps()).SelectMany(p => p.Keys).Select(k => k.Time)
             .Concat(compPath.Count == 0 ? proj.Markers.Select(m => m.Time) : Enumerable.Empty<double>())
             .Distinct().OrderBy(t => t).ToList();
         var target = dir < 0 ? keys.LastOrDefault(x => x < time - Tol, double.NaN)

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using WPFColor = System.Windows.Media.Color;
 
 namespace MotionStudio;
 
@@ -60,7 +59,7 @@ public partial class MainWindow : Window
             if (done) return; done = true;
             string t = edit.Text.Trim();
             if (keep && t.Length > 0 && t != l.Name) { l.Name = t; Checkpoint(); }
-            RefreshTimeline(); RefreshProps(); CenterPreview();
+            RefreshTimeline(); RefreshProps(); UpdatePreview();
         }
         edit.KeyDown += (_, e) => { if (e.Key == Key.Enter) Commit(true); else if (e.Key == Key.Escape) Commit(false); };
         edit.LostKeyboardFocus += (_, _) => Commit(true);
@@ -147,7 +146,7 @@ public partial class MainWindow : Window
             foreach (var kv in e.Props) list.Add((EffectCatalog.DisplayName(e.Type) + " › " + kv.Key, kv.Value));
         return list;
     }
-    private AnimProp? GraphCurrent(out string name, out WPFColor color)
+    private AnimProp? GraphCurrent(out string name, out Color color)
     {
         name = ""; color = GraphColors[0];
         if (selected == null) return null;
@@ -177,7 +176,7 @@ public partial class MainWindow : Window
             row.Children.Add(new Ellipse { Width = 8, Height = 8, Fill = new SolidColorBrush(color), Opacity = p.Keys.Count > 0 ? 1 : 0.3, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
             row.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = p.Keys.Count > 0 ? Res("Fg") : Res("FgDim"), FontWeight = cur ? FontWeights.SemiBold : FontWeights.Normal });
             var b = new Button { Style = (Style)FindResource("ListButton"), Content = row, Padding = new Thickness(8, 4, 8, 4),
-                Background = cur ? new SolidColorBrush(WPFColor.FromArgb(46, color.R, color.G, color.B)) : System.Windows.Media.Brushes.Transparent,
+                Background = cur ? new SolidColorBrush(Color.FromArgb(46, color.R, color.G, color.B)) : Brushes.Transparent,
                 ToolTip = p.Keys.Count > 0 ? $"Show the {name} curve" : $"{name} has no keyframes yet. Add one in the Inspector, or double-click the curve." };
             string pick = name;
             b.Click += (_, _) => { graphProp = pick; gKey = null; gRangeValid = false; DrawGraph(); FocusEditor(); };
@@ -211,7 +210,4 @@ public partial class MainWindow : Window
         return (m < 1.5 ? 1 : m < 3 ? 2 : m < 7 ? 5 : 10) * mag;
     }
     private void GPut(UIElement e, double x, double y) { Canvas.SetLeft(e, x); Canvas.SetTop(e, y); graph.Children.Add(e); }
-
-    /// <summary>Redraws the preview with its selection frame (after an inline rename).</summary>
-    private void CenterPreview() => UpdatePreview();
 }

@@ -233,7 +233,7 @@ public partial class MainWindow
         var sel = SelectedLayers();
         if (sel.Count > 1)
         {
-            var multi = new Border
+            var multiNote = new Border
             {
                 Margin = new Thickness(14, 10, 12, 0), Padding = new Thickness(10, 8, 10, 8), CornerRadius = new CornerRadius(6),
                 Background = new SolidColorBrush(Color.FromArgb(40, 91, 140, 255)), BorderBrush = Res("Accent"), BorderThickness = new Thickness(1)
@@ -248,8 +248,8 @@ public partial class MainWindow
             DockPanel.SetDock(precompose, Dock.Right);
             mp.Children.Add(precompose);
             mp.Children.Add(new TextBlock { Text = $"{sel.Count} layers selected. Editing below applies to \"{l.Name}\".", TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, FontSize = 11.5 });
-            multi.Child = mp;
-            PropPanel.Children.Add(multi);
+            multiNote.Child = mp;
+            PropPanel.Children.Add(multiNote);
         }
 
         // ---- layer ----

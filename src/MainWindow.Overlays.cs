@@ -62,20 +62,20 @@ public partial class MainWindow
             var thirds = Media.Color.FromArgb(110, 255, 255, 255);
             for (int i = 1; i < 3; i++)
             {
-                Mc(w * i / 3.0, 0, w * i / 3.0, h, thirds, th);
-                Mc(0, h * i / 3.0, w, h * i / 3.0, thirds, th);
+                GuideLine(w * i / 3.0, 0, w * i / 3.0, h, thirds, th);
+                GuideLine(0, h * i / 3.0, w, h * i / 3.0, thirds, th);
             }
             var fine = Media.Color.FromArgb(40, 255, 255, 255);
             double u = Math.Max(20, Math.Round(w / 16.0));
-            for (double x = u; x < w; x += u) Mc(x, 0, x, h, fine, th * 0.6);
-            for (double y = u; y < h; y += u) Mc(0, y, w, y, fine, th * 0.6);
+            for (double x = u; x < w; x += u) GuideLine(x, 0, x, h, fine, th * 0.6);
+            for (double y = u; y < h; y += u) GuideLine(0, y, w, y, fine, th * 0.6);
         }
         if (showSafe)
         {
             void Safe(double frac, Media.Color c, string label)
             {
                 double mx = w * (1 - frac) / 2, my = h * (1 - frac) / 2;
-                Mr(mx, my, w - 2 * mx, h - 2 * my, c, th * 1.5);
+                GuideRect(mx, my, w - 2 * mx, h - 2 * my, c, th * 1.5);
                 var t = new TextBlock { Text = label, FontSize = Math.Max(11, w / 70.0),
                     Foreground = new Media.SolidColorBrush(c) };
                 Canvas.SetLeft(t, mx + 6);
@@ -86,8 +86,8 @@ public partial class MainWindow
             Safe(0.80, Media.Color.FromArgb(200, 251, 191, 36), "Title safe");
             var c = Media.Color.FromArgb(200, 244, 63, 94);
             double s = Math.Max(10, w / 60.0);
-            Mc(w / 2 - s, h / 2, w / 2 + s, h / 2, c, th);
-            Mc(w / 2, h / 2 - s, w / 2, h / 2 + s, c, th);
+            GuideLine(w / 2 - s, h / 2, w / 2 + s, h / 2, c, th);
+            GuideLine(w / 2, h / 2 - s, w / 2, h / 2 + s, c, th);
         }
     }
 
@@ -120,12 +120,12 @@ public partial class MainWindow
     }
 
     /// <summary>A guide line on the overlay.</summary>
-    void Mc(double x1, double y1, double x2, double y2, Media.Color c, double thickness) =>
+    void GuideLine(double x1, double y1, double x2, double y2, Media.Color c, double thickness) =>
         Overlay.Children.Add(new System.Windows.Shapes.Line
             { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = new Media.SolidColorBrush(c), StrokeThickness = thickness });
 
     /// <summary>A rectangle outline on the overlay.</summary>
-    void Mr(double x, double y, double w, double h, Media.Color c, double thickness)
+    void GuideRect(double x, double y, double w, double h, Media.Color c, double thickness)
     {
         var r = new System.Windows.Shapes.Rectangle
             { Width = Math.Max(0, w), Height = Math.Max(0, h), Stroke = new Media.SolidColorBrush(c), StrokeThickness = thickness };

@@ -186,8 +186,8 @@ public partial class MainWindow
 		}
 
 		// Divider between the property column and the bar field
-		var memo = new Rectangle { Width = 1, Height = height, Fill = line, IsHitTestVisible = false };
-		Put(memo, LabelW, 0);
+		var divider = new Rectangle { Width = 1, Height = height, Fill = line, IsHitTestVisible = false };
+		Put(divider, LabelW, 0);
 
 		// Crisp warm playhead with a small top caret
 		double x = LabelW + time * pps;
@@ -195,9 +195,9 @@ public partial class MainWindow
 		var playheadGlow = new DropShadowEffect { Color = Color.FromRgb(0xF4, 0x3F, 0x5E), BlurRadius = 8, ShadowDepth = 0, Opacity = .9 };
 		var playheadLine = new Rectangle { Width = 1.5, Height = height - RulerH + 8, Fill = warm, IsHitTestVisible = false, Effect = playheadGlow };
 		Put(playheadLine, x - .75, 20);
-		var handle2 = new Polygon { Points = new PointCollection { new Point(-6, 0), new Point(6, 0), new Point(6, 9), new Point(0, 15), new Point(-6, 9) },
+		var caret = new Polygon { Points = new PointCollection { new Point(-6, 0), new Point(6, 0), new Point(6, 9), new Point(0, 15), new Point(-6, 9) },
 			Fill = warm, IsHitTestVisible = false };
-		Put(handle2, x, 6);
+		Put(caret, x, 6);
 
 		// Outlines for the chosen keys, kept live across timeline refreshes
 		DrawSelection();
@@ -221,11 +221,11 @@ public partial class MainWindow
 		{
 			int idx = i;
 			var c = i == 0 ? TypeColor(l.Type) : Hex(LabelColors[idx]);
-			var sw = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = new SolidColorBrush(c),
+			var swatch = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Background = new SolidColorBrush(c),
 				BorderBrush = l.Label == idx ? Brushes.White : Brushes.Transparent, BorderThickness = new Thickness(2),
 				Margin = new Thickness(0, 2, 5, 2), Cursor = Cursors.Hand, ToolTip = idx == 0 ? "By layer type" : LabelNames[idx] };
-			sw.MouseLeftButtonUp += (s, e) => SetLabel(idx);
-			swatches.Children.Add(sw);
+			swatch.MouseLeftButtonUp += (s, e) => SetLabel(idx);
+			swatches.Children.Add(swatch);
 		}
 		Row("Label", swatches);
 

@@ -73,16 +73,16 @@ public partial class MainWindow {
     private void ApplyUserPreset(UserPreset preset) {
         var layers = SelectedLayers();
         if (layers.Count == 0) { Status("Select a layer first, then click your preset."); return; }
-        foreach (var L in layers) {
-            double off = L.InPoint;
+        foreach (var layer in layers) {
+            double off = layer.InPoint;
             foreach (var fx in preset.Effects) {
                 var c = Clone(fx);
                 foreach (var p in c.Props.Values) p.Keys = Shift(p.Keys, off);
-                L.Effects.Add(c);
+                layer.Effects.Add(c);
             }
             // A key track REPLACES that property's keyframes — applying twice doesn't stack them.
             foreach (var kv in preset.Keys) {
-                if (!L.Props.TryGetValue(kv.Key, out var ap)) L.Props[kv.Key] = ap = new AnimProp();
+                if (!layer.Props.TryGetValue(kv.Key, out var ap)) layer.Props[kv.Key] = ap = new AnimProp();
                 ap.Keys = Shift(kv.Value, off);
             }
         }

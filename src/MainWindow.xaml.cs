@@ -182,7 +182,7 @@ public partial class MainWindow : Window
 			if (ki + 1 < curve.Keys.Count && gKey.Interp != KeyInterp.Hold)
 			{
 				var nk = curve.Keys[ki + 1];
-				var (ox, oy) = SegHandles(gKey, nk, out var h2);
+				var (ox, oy) = SegHandles(gKey, nk, out _);
 				var tip = new Point(GX(gKey.Time + ox * (nk.Time - gKey.Time)), GY(gKey.Value + oy * (nk.Value - gKey.Value)));
 				graph.Children.Add(new Line { X1 = p.X, Y1 = p.Y, X2 = tip.X, Y2 = tip.Y, Stroke = hb, StrokeThickness = 1, Opacity = 0.7, IsHitTestVisible = false });
 				var dot = new Ellipse { Width = 9, Height = 9, Fill = hb, IsHitTestVisible = false };

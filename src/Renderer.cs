@@ -53,7 +53,7 @@ public static class Renderer
         if (depth > 16) return root;                       // cycle guard
 
         bool anySolo = layers.Any(x => x.Solo && x.Visible);
-        bool aln(Layer l) => l.Visible && t >= l.InPoint && t < l.OutPoint && (!anySolo || l.Solo);
+        bool Shown(Layer l) => l.Visible && t >= l.InPoint && t < l.OutPoint && (!anySolo || l.Solo);
 
         // Continuous runs of live 3D layers: one shared Viewport3D each, so layers (and the camera) intersect
         // in a single 3D scene; the run is emitted before the next 2D layer, keeping the 2D
@@ -62,7 +62,7 @@ public static class Renderer
         void Flush()
         {
             if (run3D.Count == 0) return;
-            root.Children.Add(Build3D(run3D, layers, aln, width, height, t, fps, depth, frame));
+            root.Children.Add(Build3D(run3D, layers, Shown, width, height, t, fps, depth, frame));
             run3D = new List<Layer>();
         }
 
@@ -71,7 +71,7 @@ public static class Renderer
             Layer l = layers[i];
             if (i + 1 < layers.Count && layers[i + 1].Matte != MatteMode.None)
                 continue;   // consumed as matte
-            if (!aln(l)) continue;
+            if (!Shown(l)) continue;
             if (l.Type is LayerType.Camera or LayerType.Light) continue;   // group-wide, not scene content
 
             if (Is3DLayer(l) && l.Matte == MatteMode.None)
