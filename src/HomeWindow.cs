@@ -46,7 +46,7 @@ public class HomeWindow : Window
     public HomeWindow(bool? ffmpegFound, bool canCancel)
     {
         ffmpeg = ffmpegFound;
-        Title = "MEditor 2026 — Home";
+        Title = $"{AppInfo.Name} — Home";
         Icon = Ui.AppIcon;
         DarkChrome.Apply(this);
         Width = 1180; Height = 760; MinWidth = 900; MinHeight = 600;
@@ -64,8 +64,8 @@ public class HomeWindow : Window
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0, 0, 26) };
         brand.Children.Add(Ui.Logo(38));
         var brandText = new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        brandText.Children.Add(new TextBlock { Text = "MEditor 2026", FontSize = 16, FontWeight = FontWeights.SemiBold });
-        brandText.Children.Add(new TextBlock { Text = "Version 1.0", FontSize = 11, Foreground = Ui.Res("FgDim") });
+        brandText.Children.Add(new TextBlock { Text = AppInfo.Name, FontSize = 16, FontWeight = FontWeights.SemiBold });
+        brandText.Children.Add(new TextBlock { Text = "Version " + AppInfo.Version, FontSize = 11, Foreground = Ui.Res("FgDim") });
         brand.Children.Add(brandText);
         DockPanel.SetDock(brand, Dock.Top);
         side.Children.Add(brand);

@@ -64,7 +64,7 @@ public partial class MainWindow : Window {
             "AI effects run a small neural network (U²-Net, 4.6 MB) right on your computer. " +
             "It's downloaded once from the rembg project on GitHub and then works offline.",
             new[] { new DlgButton("no", "Not now"), new DlgButton("yes", "Download", true) },
-            "no", null, "https://github.com/danielgatis/rembg/releases/download/v0.0.0/u2netp.onnx") != "yes") {
+            "no", null, AiModels.U2NetUrl) != "yes") {
             Status("The AI effect stays inactive until the model is downloaded.");
             return;
         }
@@ -191,7 +191,7 @@ public partial class MainWindow : Window {
             var xk = new List<(double, double)> { (t0, bx) };
             var yk = new List<(double, double)> { (t0, by) };
             for (int i = 1; i < 9; i++) {
-                double amp = GR * (1 - i / 9.0);
+                double amp = 18 * (1 - i / 9.0);
                 xk.Add((t0 + i / 15.0, bx + (rnd.NextDouble() * 2 - 1) * amp));
                 yk.Add((t0 + i / 15.0, by + (rnd.NextDouble() * 2 - 1) * amp));
             }

@@ -130,7 +130,7 @@ public partial class MainWindow : Window
                 else if (Updates.IsNewer(info.Version))
                     Updates.Offer(this, info);
                 else
-                    Dlg.Info(this, "You're up to date", "MEditor 2026 1.0 is the latest version.");
+                    Dlg.Info(this, "You're up to date", $"{AppInfo.Name} {AppInfo.Version} is the latest version.");
             }),
             Sep("Help"),
             new("Help", "Customer Support: _Fix something...", () =>

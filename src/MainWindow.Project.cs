@@ -166,7 +166,7 @@ public partial class MainWindow : Window
 
     private void UpdateTitle()
     {
-        Title = $"{(Dirty ? "● " : "")}{ProjectName} — MEditor 2026";
+        Title = $"{(Dirty ? "● " : "")}{ProjectName} — {AppInfo.Name}";
         UpdateSaveIndicator();
     }
 

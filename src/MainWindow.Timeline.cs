@@ -180,7 +180,7 @@ public partial class MainWindow
 		{
 			double mX = LabelW + mk.Time * pps;
 			Put(new Polygon { Points = new PointCollection { new Point(-5, 0), new Point(5, 0), new Point(5, 7), new Point(0, 11), new Point(-5, 7) },
-				Fill = new SolidColorBrush(Color.FromRgb(0x22, 0xD3, 0xEE)), ToolTip = $"Marker {mk.Name} at {mk.Time:0.00}s (M at this time removes it)" }, mX, GB);
+				Fill = new SolidColorBrush(Color.FromRgb(0x22, 0xD3, 0xEE)), ToolTip = $"Marker {mk.Name} at {mk.Time:0.00}s (M at this time removes it)" }, mX, 16);
 			Put(new TextBlock { Text = mk.Name, FontSize = 8.5, Foreground = new SolidColorBrush(Color.FromRgb(0x0E, 0x2A, 0x33)), FontWeight = FontWeights.Bold,
 				IsHitTestVisible = false }, mX - (mk.Name.Length > 1 ? 4.5 : 2.5), 15.5);
 		}

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         Layer l = Cur[row];
         if (p.X < SwitchesEnd)
         {
-            if (p.X < GT) ToggleVisible(l);
+            if (p.X < 26) ToggleVisible(l);
             else if (p.X < 48) { l.Solo = !l.Solo; UpdatePreview(); RefreshTimeline(); Checkpoint(); }
             else if (p.X < 70) { l.Locked = !l.Locked; RefreshTimeline(); Checkpoint(); }
             else { l.Label = (l.Label + 1) % 9; RefreshTimeline(); Checkpoint(); }

@@ -34,7 +34,7 @@ public partial class MainWindow {
 
         var dlg = new FormWindow("Save as preset",
             $"Save the look and motion of \"{src.Name}\" so you can apply it to any layer with one click.",
-            "\uE734", Color.FromRgb(0xF4, 0x72, 0xB6), "Save preset");
+            "\uE734", Hex(MyPresetsColor), "Save preset");
         var name = dlg.AddField("Preset name", $"{src.Name} look", hint: "e.g. Neon title pop");
         var withFx   = dlg.AddCheck($"Effects ({src.Effects.Count}{(fxKeys > 0 ? $", {fxKeys} animated values" : "")})",
                                     src.Effects.Count > 0, src.Effects.Count > 0);
@@ -92,7 +92,7 @@ public partial class MainWindow {
 
     private void RenameUserPreset(UserPreset p) {
         var dlg = new FormWindow("Rename preset", $"New name for \"{p.Name}\".",
-            "\uE8AC", Color.FromRgb(0xF4, 0x72, 0xB6), "Rename");
+            "\uE8AC", Hex(MyPresetsColor), "Rename");
         var name = dlg.AddField("Preset name", p.Name);
         dlg.Validate = () => name.Text.Trim().Length == 0 ? "Give the preset a name." : null;
         if (!dlg.Ask(this)) return;

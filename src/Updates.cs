@@ -36,7 +36,7 @@ public static class Updates
     /// <summary>True when <paramref name="remote"/> is a higher version than this build's.</summary>
     public static bool IsNewer(string remote)
     {
-        return System.Version.TryParse(Pad(remote), out var a) && System.Version.TryParse(Pad("1.0"), out var b) && a > b;
+        return System.Version.TryParse(Pad(remote), out var a) && System.Version.TryParse(Pad(AppInfo.Version), out var b) && a > b;
     }
 
     /// <summary>A bare major number won't parse as a System.Version; give it a minor part.</summary>
@@ -59,7 +59,7 @@ public static class Updates
     {
         if (Dlg.Confirm(owner,
                 $"MEditor {info.Version} is available",
-                (info.Notes.Length > 0 ? info.Notes + "\n\n" : "") + $"You have version 1.0. Download the new installer now?",
+                (info.Notes.Length > 0 ? info.Notes + "\n\n" : "") + $"You have version {AppInfo.Version}. Download the new installer now?",
                 "Download", danger: false))
         {
             try { Process.Start(new ProcessStartInfo(info.Url) { UseShellExecute = true }); }
