@@ -122,7 +122,7 @@ internal static class Glass
 		{
 			CornerRadius = new CornerRadius(18),
 			Background = new LinearGradientBrush(Color.FromArgb(244, 32, 34, 46), Color.FromArgb(246, 20, 21, 28), 90),
-			BorderBrush = (Brush)Ui.Res("GlassEdge"), BorderThickness = new Thickness(1),
+			BorderBrush = Ui.Res("GlassEdge"), BorderThickness = new Thickness(1),
 			Effect = new DropShadowEffect { BlurRadius = 36, ShadowDepth = 8, Opacity = 0.6 },
             Child = content,
 		};

@@ -192,18 +192,18 @@ public class HomeWindow : Window
             CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 14, 14), Padding = new Thickness(12),
             Cursor = Cursors.Hand, Child = content, ToolTip = tip
         };
-        var tt = new System.Windows.Media.TranslateTransform();
+        var tt = new TranslateTransform();
         card.RenderTransform = tt;
         card.MouseEnter += (_, _) =>
         {
             card.BorderBrush = Ui.Res("Accent");
-            tt.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
+            tt.BeginAnimation(TranslateTransform.YProperty,
                 new System.Windows.Media.Animation.DoubleAnimation(-3, TimeSpan.FromMilliseconds(120)));
         };
         card.MouseLeave += (_, _) =>
         {
             card.BorderBrush = Ui.Res("Line");
-            tt.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
+            tt.BeginAnimation(TranslateTransform.YProperty,
                 new System.Windows.Media.Animation.DoubleAnimation(0, TimeSpan.FromMilliseconds(120)));
         };
         card.MouseLeftButtonUp += (_, _) => click();
@@ -243,13 +243,12 @@ public class HomeWindow : Window
             var list = new StackPanel();
             foreach (var (path, source, save) in autosaves.Take(5))
             {
-                var p = path;
                 var row = new DockPanel();
                 var trash = new Button { Style = Ui.St("IconButton"), Content = Ui.Glyph("\uE74D", 11), ToolTip = "Discard this recovered work" };
                 trash.Click += (_, _) =>
                 {
                     if (Dlg.Confirm(this, "Discard recovered work?", "This unsaved work will be deleted for good.", "Discard", true))
-                    { ProjectFiles.DeleteAutoSave(p); ShowHomeView(); }
+                    { ProjectFiles.DeleteAutoSave(path); ShowHomeView(); }
                 };
                 DockPanel.SetDock(trash, Dock.Right); row.Children.Add(trash);
                 row.Children.Add(new TextBlock { Text = Ago(save), Foreground = Ui.Res("FgDim"), FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 8, 0) });
@@ -263,7 +262,7 @@ public class HomeWindow : Window
                 txt.Children.Add(new TextBlock { Text = "Auto-saved changes that were never saved · click to recover", Foreground = Ui.Res("FgDim"), FontSize = 11 });
                 row.Children.Add(txt);
                 var btn = new Button { Style = Ui.St("ListButton"), Content = row, Padding = new Thickness(8, 6, 4, 6) };
-                btn.Click += (_, _) => Pick(new StartChoice { Kind = "recover", Path = p });
+                btn.Click += (_, _) => Pick(new StartChoice { Kind = "recover", Path = path });
                 list.Children.Add(btn);
             }
             recover.Child = list;
@@ -291,7 +290,7 @@ public class HomeWindow : Window
         var tipCard = new Border
         {
             Margin = new Thickness(0, 26, 0, 0), Padding = new Thickness(16, 12, 16, 12), CornerRadius = new CornerRadius(10),
-            Background = new System.Windows.Media.LinearGradientBrush(Color.FromArgb(45, 91, 140, 255), Color.FromArgb(25, 236, 72, 153), 0),
+            Background = new LinearGradientBrush(Color.FromArgb(45, 91, 140, 255), Color.FromArgb(25, 236, 72, 153), 0),
             Child = new DockPanel
             {
                 Children =
@@ -315,7 +314,7 @@ public class HomeWindow : Window
         {
             Width = f.W * scale, Height = f.H * scale,
             CornerRadius = new CornerRadius(4),
-            Background = new System.Windows.Media.LinearGradientBrush(Color.FromRgb(42, 58, 107), Color.FromRgb(91, 42, 94), 35),
+            Background = new LinearGradientBrush(Color.FromRgb(42, 58, 107), Color.FromRgb(91, 42, 94), 35),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock { Text = Ratio(f.W, f.H) ?? "", Foreground = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255)), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
         };
@@ -390,7 +389,7 @@ public class HomeWindow : Window
                 bmp.CreateOptions = System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreImageCache;
                 bmp.EndInit();
                 icon = new Border { Width = 72, Height = 42, CornerRadius = new CornerRadius(5),
-                    Background = new System.Windows.Media.ImageBrush(bmp) { Stretch = Stretch.UniformToFill },
+                    Background = new ImageBrush(bmp) { Stretch = Stretch.UniformToFill },
                     BorderBrush = Ui.Res("Line"), BorderThickness = new Thickness(1) };
             }
             catch { }

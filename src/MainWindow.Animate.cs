@@ -258,9 +258,8 @@ public partial class MainWindow : Window {
         foreach (var a in AnimPresets) {
             if (lastKind != null && a.Kind != lastKind) parent.Items.Add(new Separator());
             lastKind = a.Kind;
-            var preset = a;
             var it = new MenuItem { Header = a.Name, ToolTip = a.Description, InputGestureText = a.Kind };
-            it.Click += (_, _) => ApplyAnimation(preset);
+            it.Click += (_, _) => ApplyAnimation(a);
             parent.Items.Add(it);
         }
         // ---- the user's own presets ----
@@ -293,10 +292,9 @@ public partial class MainWindow : Window {
             FxBrowser.Children.Add(BrowserHeader("Animations", AnimColor, anims.Count, expanded));
             if (expanded)
                 foreach (var a in anims) {
-                    var preset = a;
-                    FxBrowser.Children.Add(BrowserItem(a.Name, a.Kind,
+                            FxBrowser.Children.Add(BrowserItem(a.Name, a.Kind,
                         a.Description + (a.TextOnly ? " (text layers)" : "") + "\nClick to animate the selected layer(s).",
-                        () => ApplyAnimation(preset)));
+                        () => ApplyAnimation(a)));
                 }
         }
     }

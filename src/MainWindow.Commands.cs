@@ -172,9 +172,8 @@ public partial class MainWindow : Window
         foreach (var suite in suites)
         {
             var sub = new MenuItem { Header = suite.Name, ToolTip = suite.Tagline, Icon = Glyph(suite.Glyph, 12, B(Hex(suite.Color))) };
-            foreach (var type in suite.Effects)
+            foreach (var t in suite.Effects)
             {
-                var t = type;
                 var item = new MenuItem { Header = EffectCatalog.DisplayName(t), ToolTip = EffectCatalog.Info(t).Description };
                 item.Click += (_, _) => AddEffect(t);
                 sub.Items.Add(item);
@@ -195,9 +194,8 @@ public partial class MainWindow : Window
             Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list }
         };
         DarkChrome.Apply(win);
-        foreach (var suite in Plugins.All)
+        foreach (var s in Plugins.All)
         {
-            var s = suite;
             var color = Hex(s.Color);
             var head = new DockPanel();
             var on = new CheckBox { Content = "On", IsChecked = Plugins.IsEnabled(s), VerticalAlignment = VerticalAlignment.Top, ToolTip = "Turn this suite on or off" };
@@ -246,9 +244,8 @@ public partial class MainWindow : Window
         { Status("Ease & Flow is off. Turn it on in Plugins › Plugin Manager."); return; }
         if (easeFlowWin != null) { easeFlowWin.Activate(); return; }
         var grid = new WrapPanel { Margin = new Thickness(10) };
-        foreach (var curve in EaseCurves)
+        foreach (var e in EaseCurves)
         {
-            var e = curve;
             var pts = new System.Windows.Media.PointCollection();
             for (int i = 0; i <= 40; i++)
             {

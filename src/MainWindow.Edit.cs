@@ -56,7 +56,7 @@ public partial class MainWindow : Window
     private object Tip(string title, IEnumerable<string> keys, string? note = null)
     {
         var sp = new StackPanel();
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(new TextBlock
         {
             Text = title, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center,
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             sp.Children.Add(new TextBlock
             {
                 Text = note, Foreground = Res("FgDim"), FontSize = 11.5,
-                Margin = new Thickness(0, 4, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap, MaxWidth = 280
+                Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 280
             });
         return sp;
     }
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
     private object CmdTip(string name, string? note = null)
     {
         var cmd = cmds.FirstOrDefault(x => !x.IsSeparator && CleanHeader(x.Header) == name);
-        return cmd == null ? (object)name : Tip(CleanHeader(cmd.Header), cmd.Keys.Select(k => Gesture(k.Item1, k.Item2)), note);
+        return cmd == null ? name : Tip(CleanHeader(cmd.Header), cmd.Keys.Select(k => Gesture(k.Item1, k.Item2)), note);
     }
 
     private string Snap() => JsonSerializer.Serialize(proj);
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         int selPrimaryIdx = selected != null ? Cur.IndexOf(selected) : -1;
         proj = p; lastSnap = snap;
         RestorePath(path);
-        selected = selPrimaryIdx >= 0 && selPrimaryIdx < Cur.Count ? Cur[selPrimaryIdx] : null!;
+        selected = selPrimaryIdx >= 0 && selPrimaryIdx < Cur.Count ? Cur[selPrimaryIdx] : null;
         multi.Clear();
         foreach (var i in selIdx)
             if (i >= 0 && i < Cur.Count && Cur[i] != selected) multi.Add(Cur[i]);
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
 
     private void Deselect()
     {
-        selected = null!;
+        selected = null;
         multi.Clear();
         RefreshTimeline(); RefreshProps();
     }
@@ -308,26 +308,26 @@ public partial class MainWindow : Window
             panel.Children.Add(new TextBlock
             {
                 Text = group.Key.ToUpperInvariant(), Style = (Style)FindResource("Caption"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 6)
+                HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 6)
             });
             foreach (var c in group)
             {
                 var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
-                var keys = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                var keys = new StackPanel { Orientation = Orientation.Horizontal };
                 foreach (var (k, m) in c.Keys) keys.Children.Add(KeyChip(Gesture(k, m)));
-                DockPanel.SetDock(keys, System.Windows.Controls.Dock.Right);
+                DockPanel.SetDock(keys, Dock.Right);
                 row.Children.Add(keys);
-                row.Children.Add(new TextBlock { Text = c.Header.Replace("_", ""), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+                row.Children.Add(new TextBlock { Text = c.Header.Replace("_", ""), VerticalAlignment = VerticalAlignment.Center });
                 panel.Children.Add(row);
             }
         }
         var win = new Window
         {
             Title = "Keyboard shortcuts", Owner = this, Width = 480, Height = 680,
-            WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, ResizeMode = System.Windows.ResizeMode.CanResize,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.CanResize,
             ShowInTaskbar = false, Background = Res("Panel"), Foreground = Res("Fg"),
             FontFamily = new FontFamily("Segoe UI"), FontSize = 12.5,
-            Content = new ScrollViewer { VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, Content = panel }
+            Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel }
         };
         DarkChrome.Apply(win);
         win.KeyDown += (_, k) => { if (k.Key == Key.Escape || k.Key == Key.F1) win.Close(); };
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
         if (playing) TogglePlay();
         compPath.Add(comp);
         time = Math.Clamp(time - comp.InPoint, 0, CurDuration);
-        selected = Cur.FirstOrDefault()!;
+        selected = Cur.FirstOrDefault();
         multi.Clear();
         AfterNavigate();
         Status($"Editing \"{comp.Name}\". Alt+↑ or the breadcrumb goes back.");
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         {
             Breadcrumbs.Children.Add(new TextBlock
             {
-                Text = text, FontWeight = FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                Text = text, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 0, 6, 0)
             });
         }
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
 
     private void NormalizeSelection()
     {
-        if (selected != null && !Cur.Contains(selected)) selected = null!;
+        if (selected != null && !Cur.Contains(selected)) selected = null;
         if (selected == null) multi.Clear();
         multi.RemoveWhere(l => l == selected || !Cur.Contains(l));
     }
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
             if (IsSelected(l))
             {
                 multi.Remove(l);
-                if (selected == l) { selected = multi.FirstOrDefault()!; if (selected != null) multi.Remove(selected); }
+                if (selected == l) { selected = multi.FirstOrDefault(); if (selected != null) multi.Remove(selected); }
             }
             else { if (selected != null) multi.Add(selected); selected = l; }
         }

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         if (i < 0) return;
         if (playing) TogglePlay();
         RefreshTimeline();               // make sure row i is the one shown
-        var edit = new System.Windows.Controls.TextBox
+        var edit = new TextBox
         {
             Text = l.Name, Width = 152, Height = 24, MinHeight = 0,
             Padding = new Thickness(4, 0, 4, 0), FontWeight = FontWeights.SemiBold
@@ -178,8 +178,7 @@ public partial class MainWindow : Window
             var b = new Button { Style = (Style)FindResource("ListButton"), Content = row, Padding = new Thickness(8, 4, 8, 4),
                 Background = cur ? new SolidColorBrush(Color.FromArgb(46, color.R, color.G, color.B)) : Brushes.Transparent,
                 ToolTip = p.Keys.Count > 0 ? $"Show the {name} curve" : $"{name} has no keyframes yet. Add one in the Inspector, or double-click the curve." };
-            string pick = name;
-            b.Click += (_, _) => { graphProp = pick; gKey = null; gRangeValid = false; DrawGraph(); FocusEditor(); };
+            b.Click += (_, _) => { graphProp = name; gKey = null; gRangeValid = false; DrawGraph(); FocusEditor(); };
             graphList.Children.Add(b);
         }
     }

@@ -63,12 +63,11 @@ public partial class MainWindow
     TextBox Box(string val, Action<string> commit, double width = 90)
     {
         var tb = new TextBox { Text = val, Width = width, Margin = new Thickness(0, 1, 4, 1) };
-        string orig = val;
         tb.LostKeyboardFocus += (_, _) => commit(tb.Text);
         tb.KeyDown += (_, e) =>
         {
-            if (e.Key == System.Windows.Input.Key.Return) { commit(tb.Text); Keyboard.ClearFocus(); e.Handled = true; }
-            if (e.Key == System.Windows.Input.Key.Escape) { tb.Text = orig; Keyboard.ClearFocus(); e.Handled = true; }
+            if (e.Key == Key.Return) { commit(tb.Text); Keyboard.ClearFocus(); e.Handled = true; }
+            if (e.Key == Key.Escape) { tb.Text = val; Keyboard.ClearFocus(); e.Handled = true; }
         };
         return tb;
     }
@@ -80,7 +79,7 @@ public partial class MainWindow
         bool collapsed = collapsedSections.Contains(key);
         var header = new DockPanel { Margin = new Thickness(8, 14, 10, 4) };
         if (right != null) { DockPanel.SetDock(right, Dock.Right); header.Children.Add(right); }
-        var hp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var hp = new StackPanel { Orientation = Orientation.Horizontal };
         var chev = Glyph(collapsed ? "\uE76C" : "\uE70D", 8, Res("FgDim"));
         chev.Width = 14;
         hp.Children.Add(chev);
@@ -157,7 +156,7 @@ public partial class MainWindow
         var tb = new TextBlock
         {
             Text = text, Foreground = normal, VerticalAlignment = VerticalAlignment.Center,
-            Cursor = System.Windows.Input.Cursors.SizeWE, Background = Brushes.Transparent,
+            Cursor = Cursors.SizeWE, Background = Brushes.Transparent,
             TextTrimming = TextTrimming.CharacterEllipsis,
             ToolTip = (animated ? "Animated. " : "") + "Drag left/right to change · Shift = faster · Ctrl = finer"
         };
@@ -176,8 +175,8 @@ public partial class MainWindow
             double dx = e.GetPosition(this).X - startX;
             if (Math.Abs(dx) < 1) return;
             moved = true;
-            double mult = Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift) ? 10
-                        : Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control) ? 0.1 : 1;
+            double mult = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 10
+                        : Keyboard.Modifiers.HasFlag(ModifierKeys.Control) ? 0.1 : 1;
             live(startV + Math.Round(dx) * step * mult);
         };
         tb.MouseLeftButtonUp += (_, _) =>

@@ -437,7 +437,7 @@ public partial class MainWindow : Window
             l.FrameCount = files.Length;
             l.Width = first?.PixelWidth ?? proj.Width;
             l.Height = first?.PixelHeight ?? proj.Height;
-            l.OutPoint = files.Length / (double)proj.Fps;
+            l.OutPoint = files.Length / proj.Fps;
             if (compPath.Count == 0 && l.OutPoint > proj.Duration)
             {
                 proj.Duration = Math.Ceiling(l.OutPoint);
@@ -513,9 +513,8 @@ public partial class MainWindow : Window
             var group = new MenuItem { Header = CategoryHeader(cat) };
             foreach (var info in EffectCatalog.InCategory(cat))
             {
-                var type = info.Type;
                 var item = new MenuItem { Header = info.Name, ToolTip = info.Description };
-                item.Click += (_, _) => AddEffect(type);
+                item.Click += (_, _) => AddEffect(info.Type);
                 group.Items.Add(item);
             }
             parent.Items.Add(group);
@@ -581,9 +580,8 @@ public partial class MainWindow : Window
             if (!open) continue;
             foreach (var info in items)
             {
-                var type = info.Type;
                 FxBrowser.Children.Add(BrowserItem(info.Name, info.Gpu ? "GPU" : null,
-                    info.Description + "\nClick to add to the selected layer.", () => AddEffect(type)));
+                    info.Description + "\nClick to add to the selected layer.", () => AddEffect(info.Type)));
             }
         }
 
@@ -593,9 +591,8 @@ public partial class MainWindow : Window
             var openPre = q.Length > 0 || !collapsedCategories.Contains("Presets");
             FxBrowser.Children.Add(BrowserHeader("Presets", "#FF5B8CFF", presets.Count, openPre));
             if (openPre)
-                foreach (var p in presets)
+                foreach (var preset in presets)
                 {
-                    var preset = p;
                     FxBrowser.Children.Add(BrowserItem(preset.Name, "STACK",
                         preset.Description + "\nClick to add these effects to the selected layer.",
                         () => ApplyPreset(preset)));

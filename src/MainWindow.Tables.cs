@@ -38,7 +38,7 @@ public partial class MainWindow {
     private static readonly string[] LabelColors = { "", "#FFF87171", "#FFFB923C", "#FFFACC15", "#FF4ADE80", "#FF22D3EE", "#FF60A5FA", "#FFA78BFA", "#FFF472B6" };
     private static readonly string[] LabelNames  = { "None", "Red", "Orange", "Yellow", "Green", "Aqua", "Blue", "Violet", "Pink" };
 
-    private sealed partial record AnimPreset(string Name, string Kind, string Description, Action<Layer> Apply, bool TextOnly = false);
+    private sealed record AnimPreset(string Name, string Kind, string Description, Action<Layer> Apply, bool TextOnly = false);
 
     // ----------------------------------------------------------- render progress panel
     private void UpdateRenderPanel(int done, int total, TimeSpan elapsed, ImageSource? thumb) {

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
 		sectionTarget = PropPanel; rowTarget = PropPanel;
 		InitGraphEditor();
 
-		MotionStudio.AppSettings.ScaleWindow(this);
+		AppSettings.ScaleWindow(this);
 		Init3D();
 
 

@@ -337,7 +337,7 @@ public static class Renderer
     }
 
     static FrameworkElement? MakeImage(BitmapImage? bi) =>
-        bi == null ? null : new Image { Source = bi, Width = bi.PixelWidth, Height = bi.PixelHeight, Stretch = System.Windows.Media.Stretch.Fill };
+        bi == null ? null : new Image { Source = bi, Width = bi.PixelWidth, Height = bi.PixelHeight, Stretch = Media.Stretch.Fill };
 
     /// <summary>Default camera zoom = the distance whose perspective FOV frames the comp exactly 1:1
     /// (i.e. the view at 0° Z rotation matches the 2D layout).</summary>
@@ -490,7 +490,7 @@ public static class Renderer
     static BitmapSource? Raster(FrameworkElement el, double w, double h, double k)
     {
         int bw = Math.Clamp((int)Math.Ceiling(w * k), 1, 8192), bh = Math.Clamp((int)Math.Ceiling(h * k), 1, 8192);
-        k = Math.Min((double)bw / w, (double)bh / h);
+        k = Math.Min(bw / w, bh / h);
         var host = new Canvas { Width = w, Height = h };
         Canvas.SetLeft(el, 0); Canvas.SetTop(el, 0);
         host.Children.Add(el);

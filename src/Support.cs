@@ -21,18 +21,18 @@ internal static class Support
         System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "MEditor Support");
 
     /// <summary>A home-screen/sidebar button that opens the support menu.</summary>
-    public static System.Windows.Controls.Button HomeButton(Window owner)
+    public static Button HomeButton(Window owner)
     {
-        var stack = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var stack = new StackPanel { Orientation = Orientation.Horizontal };
         stack.Children.Add(Ui.Glyph("\uE95B", 14, new SolidColorBrush(Color.FromRgb(142, 168, 255))));
-        var text = new System.Windows.Controls.StackPanel { Margin = new Thickness(10, 0, 0, 0) };
+        var text = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
         text.Children.Add(new TextBlock { Text = "Customer Support", FontWeight = FontWeights.SemiBold, FontSize = 12.5 });
         text.Children.Add(new TextBlock { Text = "Fix something  ·  Feedback", Foreground = Ui.Res("FgDim"), FontSize = 11 });
         stack.Children.Add(text);
-        var b = new System.Windows.Controls.Button
+        var b = new Button
         {
             Content = stack,
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(12, 8, 12, 8),
             Margin = new Thickness(0, 0, 0, 8),
             ToolTip = "Report a problem or tell us what you think"
@@ -53,15 +53,15 @@ internal static class Support
         menu.IsOpen = true;
     }
 
-    private static System.Windows.Controls.MenuItem MenuEntry(string glyph, string title, string sub, Action click)
+    private static MenuItem MenuEntry(string glyph, string title, string sub, Action click)
     {
-        var header = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
         header.Children.Add(Ui.Glyph(glyph, 14, Ui.Res("Accent")));
-        var text = new System.Windows.Controls.StackPanel { Margin = new Thickness(10, 0, 0, 0) };
+        var text = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
         text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
         text.Children.Add(new TextBlock { Text = sub, Foreground = Ui.Res("FgDim"), FontSize = 11 });
         header.Children.Add(text);
-        var item = new System.Windows.Controls.MenuItem { Header = header };
+        var item = new MenuItem { Header = header };
         item.Click += (_, _) => click();
         return item;
     }
