@@ -43,7 +43,7 @@ public sealed class AppSettings
     public bool DraftPlayback { get; set; } = false;
 
     private static string FilePath =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                      "MEditor", "settings.json");
 
     private static AppSettings? current;
@@ -70,7 +70,7 @@ public sealed class AppSettings
     public string DefaultProjectFolder =>
         ProjectFolder.Length > 0 && Directory.Exists(ProjectFolder)
             ? ProjectFolder
-            : System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
+            : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
     /// <summary>Applies the accent and GPU preference to resources and render mode at startup. Call once.</summary>
     public static void ApplyAtStartup(ResourceDictionary r)

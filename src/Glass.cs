@@ -23,28 +23,27 @@ internal static class Glass
 
 	public static void Init(ResourceDictionary r)
 	{
-		var target = new Target { r = r };
 		Supported = OsSupportsGlass && AppSettings.Current.Glass;
 		if (!Supported) return;
 
 		// Translucent surface tokens so the backdrop shows through.
-		SolidPassthrough("Shell", 0x9C08090E, ref target);
-		SolidPassthrough("Bg", 0xB00D0E14, ref target);
-		SolidPassthrough("Panel", 0x8C14151C, ref target);
-		SolidPassthrough("Panel2", 0x9A1B1D27, ref target);
-		SolidPassthrough("Field", 0xA009090D, ref target);
-		SolidPassthrough("Control", 0x24FFFFFF, ref target);
-		SolidPassthrough("ControlHover", 0x35FFFFFF, ref target);
-		SolidPassthrough("ControlPressed", 0x48FFFFFF, ref target);
-		SolidPassthrough("Line", 0x22FFFFFF, ref target);
-		SolidPassthrough(SystemColors.ControlBrushKey, 0x8C14151C, ref target);
+		SolidPassthrough("Shell", 0x9C08090E, r);
+		SolidPassthrough("Bg", 0xB00D0E14, r);
+		SolidPassthrough("Panel", 0x8C14151C, r);
+		SolidPassthrough("Panel2", 0x9A1B1D27, r);
+		SolidPassthrough("Field", 0xA009090D, r);
+		SolidPassthrough("Control", 0x24FFFFFF, r);
+		SolidPassthrough("ControlHover", 0x35FFFFFF, r);
+		SolidPassthrough("ControlPressed", 0x48FFFFFF, r);
+		SolidPassthrough("Line", 0x22FFFFFF, r);
+		SolidPassthrough(SystemColors.ControlBrushKey, 0x8C14151C, r);
 
 		// Popups (ComboBox dropdowns etc.) stay nearly opaque — a transparent
 		// list over the backdrop is unreadable.
-		SolidPassthrough("PopupBg", 0xF0181A24, ref target);
-		Grad("GlassFill", new uint[] { 0x6A262838, 0x5A16171F, 0x6612131A }, ref target);
-		Grad("GlassButton", new uint[] { 0x2EFFFFFF, 0x14FFFFFF }, ref target);
-		Grad("GlassEdge", new uint[] { 0x80FFFFFF, 0x1EFFFFFF, 0x0CFFFFFF, 0x38FFFFFF }, ref target);
+		SolidPassthrough("PopupBg", 0xF0181A24, r);
+		Grad("GlassFill", new uint[] { 0x6A262838, 0x5A16171F, 0x6612131A }, r);
+		Grad("GlassButton", new uint[] { 0x2EFFFFFF, 0x14FFFFFF }, r);
+		Grad("GlassEdge", new uint[] { 0x80FFFFFF, 0x1EFFFFFF, 0x0CFFFFFF, 0x38FFFFFF }, r);
 	}
 
 	/// <summary>Asks DWM for the OS's transient-window backdrop behind the window
@@ -66,21 +65,16 @@ internal static class Glass
 		catch { }
 	}
 
-	private struct Target
-	{
-		public ResourceDictionary r;
-	}
-
-	private static void SolidPassthrough(object key, uint argb, ref Target m)
+	private static void SolidPassthrough(object key, uint argb, ResourceDictionary r)
 	{
 		var c = Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
-		if (m.r[key] is SolidColorBrush b && !b.IsFrozen) b.Color = c; // bindings track live
-		else m.r[key] = new SolidColorBrush(c);
+		if (r[key] is SolidColorBrush b && !b.IsFrozen) b.Color = c; // bindings track live
+		else r[key] = new SolidColorBrush(c);
 	}
 
-	private static void Grad(object key, uint[] colors, ref Target m)
+	private static void Grad(object key, uint[] colors, ResourceDictionary r)
 	{
-		if (m.r[key] is not GradientBrush g || g.IsFrozen) return;
+		if (r[key] is not GradientBrush g || g.IsFrozen) return;
 		for (int i = 0; i < Math.Min(colors.Length, g.GradientStops.Count); i++)
 		{
 			var argb = colors[i];

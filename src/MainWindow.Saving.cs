@@ -428,13 +428,13 @@ namespace MotionStudio
             }
             foreach (var (layer, startX, startY) in pvStartPos)
             {
-                SetPropValue(layer.Props["Position X"], Math.Round(startX + dx));
-                SetPropValue(layer.Props["Position Y"], Math.Round(startY + dy));
+                SetAtTime(layer.Props["Position X"], Math.Round(startX + dx));
+                SetAtTime(layer.Props["Position Y"], Math.Round(startY + dy));
             }
             UpdatePreview();
             if (pvStartPos.Count > 0)
             {
-                Layer first = pvStartPos[0].Item1;
+                Layer first = pvStartPos[0].L;
                 StatusText.Text = "Position  " + Fmt(first.V("Position X", time)) + ", " + Fmt(first.V("Position Y", time)) + "    (Shift = lock axis)";
             }
         }
@@ -452,16 +452,6 @@ namespace MotionStudio
             PreviewHost.ReleaseMouseCapture();
             if (pvMoved)
                 AfterEdit();
-        }
-
-        private void SetPropValue(AnimProp p, double v)
-        {
-            if (p.Keys.Count > 0)
-            {
-                p.SetKey(time, v, Tol);
-                return;
-            }
-            p.Base = v;
         }
 
         // ---- selection overlay ----

@@ -13,7 +13,7 @@ public static class ProjectFiles
 {
     /// <summary>The per-user MEditor data folder.</summary>
     public static string AppDir => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "MEditor");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MEditor");
 
     /// <summary>Where unsaved-work snapshots are kept.</summary>
     public static string AutoSaveDir => Path.Combine(AppDir, "AutoSave");
@@ -26,7 +26,7 @@ public static class ProjectFiles
     {
         // Hex rather than Convert.ToBase64String: a path hash needs only letters and digits, and
         // Base64 would earn a '+' and '/' somewhere along the way.
-        var hash = System.Convert.ToHexString(
+        var hash = Convert.ToHexString(
             SHA1.HashData(Encoding.UTF8.GetBytes(projectPath.ToLowerInvariant())));
         return Path.Combine(ThumbDir, hash[..16] + ".png");
     }
@@ -37,9 +37,9 @@ public static class ProjectFiles
     /// Every autosave on disk, newest first: the snapshot path, the project it was taken from (null
     /// for a never-saved one), and when it was written.
     /// </summary>
-    public static System.Collections.Generic.List<(string File, string Origin, System.DateTime When)> ListAutoSaves()
+    public static List<(string File, string Origin, DateTime When)> ListAutoSaves()
     {
-        var found = new System.Collections.Generic.List<(string File, string Origin, System.DateTime When)>();
+        var found = new List<(string File, string Origin, DateTime When)>();
         try
         {
             if (!Directory.Exists(AutoSaveDir)) return found;

@@ -23,7 +23,7 @@ public static class Updates
     {
         try
         {
-            using var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(8) };
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             var doc = JsonDocument.Parse(await http.GetStringAsync(FeedUrl)).RootElement;
             return new Info(
                 doc.GetProperty("version").GetString() ?? "",
@@ -36,7 +36,7 @@ public static class Updates
     /// <summary>True when <paramref name="remote"/> is a higher version than this build's.</summary>
     public static bool IsNewer(string remote)
     {
-        return System.Version.TryParse(Pad(remote), out var a) && System.Version.TryParse(Pad(AppInfo.Version), out var b) && a > b;
+        return Version.TryParse(Pad(remote), out var a) && Version.TryParse(Pad(AppInfo.Version), out var b) && a > b;
     }
 
     /// <summary>A bare major number won't parse as a System.Version; give it a minor part.</summary>
