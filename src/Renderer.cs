@@ -393,7 +393,7 @@ public static class Renderer
             var ldir = ToWorld(l.V("Point of Interest X", t), l.V("Point of Interest Y", t), l.V("Point of Interest Z", t), W, H) - lpos;
             if (ldir.Length < 1e-6) ldir = new Vector3D(0, 0, -1);
             double cone = Math.Clamp(l.V("Cone Angle", t), 1, 179);
-            Media.Media3D.Light wl = l.Light switch
+            Light wl = l.Light switch
             {
                 LightKind.Ambient  => new AmbientLight(c),
                 LightKind.Parallel => new DirectionalLight(c, ldir),
