@@ -292,7 +292,7 @@ public partial class MainWindow : Window {
             FxBrowser.Children.Add(BrowserHeader("Animations", AnimColor, anims.Count, expanded));
             if (expanded)
                 foreach (var a in anims) {
-                            FxBrowser.Children.Add(BrowserItem(a.Name, a.Kind,
+                    FxBrowser.Children.Add(BrowserItem(a.Name, a.Kind,
                         a.Description + (a.TextOnly ? " (text layers)" : "") + "\nClick to animate the selected layer(s).",
                         () => ApplyAnimation(a)));
                 }
