@@ -28,7 +28,7 @@ internal static class DarkChrome
                 int capColor = Glass.Supported ? unchecked((int)0xFFFFFFFE) : 0x1F1C1B /* 0x00BBGGRR */;
                 DwmSetWindowAttribute(h, 35, ref capColor, 4);
                 int textColor = Glass.Supported ? 0x00605A58 : 0x00403A38; // 0x00BBGGRR
-                DwmSetWindowAttribute(h, 34, ref textColor, 4);
+                DwmSetWindowAttribute(h, 36, ref textColor, 4);
                 Glass.Backdrop(w);
             }
             catch { }

@@ -15,6 +15,7 @@ public partial class MainWindow
             var cam = ActiveCamera() ?? EnsureCamera();
             if (cam == null) return;
             Dolly(cam, e.Delta * 0.8);
+            AfterEdit();
             e.Handled = true;
         };
     }

@@ -66,7 +66,7 @@ public partial class MainWindow
         tb.LostKeyboardFocus += (_, _) => commit(tb.Text);
         tb.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Return) { commit(tb.Text); Keyboard.ClearFocus(); e.Handled = true; }
+            if (e.Key == Key.Return) { Keyboard.ClearFocus(); e.Handled = true; }
             if (e.Key == Key.Escape) { tb.Text = val; Keyboard.ClearFocus(); e.Handled = true; }
         };
         return tb;

@@ -23,7 +23,7 @@ namespace MotionStudio
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                copied = CollectMedia(dir, name);
+                CollectMedia(dir, name, copied);
                 if (File.Exists(path))
                     Backup(path);
                 string json = SerializeRelative(dir);
@@ -60,9 +60,8 @@ namespace MotionStudio
         }
 
         // Copies media that lives outside the project folder into "<name> Media" and retargets the layers.
-        private List<(Layer Layer, string OldPath)> CollectMedia(string dir, string name)
+        private List<(Layer Layer, string OldPath)> CollectMedia(string dir, string name, List<(Layer Layer, string OldPath)> moved)
         {
-            var moved = new List<(Layer Layer, string OldPath)>();
             string mediaDir = Path.Combine(dir, name + " Media");
             string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
             foreach (Layer layer in AllLayers(proj.Layers).Where(x => x.SourcePath != null))
@@ -98,7 +97,7 @@ namespace MotionStudio
         {
             if (!File.Exists(want))
                 return want;
-            if (new FileInfo(want).Length == new FileInfo(source).Length)
+            if (File.ReadAllBytes(want).AsSpan().SequenceEqual(File.ReadAllBytes(source)))
                 return want;
             string dir = Path.GetDirectoryName(want);
             string stem = Path.GetFileNameWithoutExtension(want);
@@ -536,7 +535,7 @@ namespace MotionStudio
                 if (el == null || double.IsNaN(el.Width) || double.IsNaN(el.Height))
                     continue;
                 MatrixTransform tr = ToRoot(el, root);
-                double pad = Math.Clamp(Renderer.GetPad(el), 0, Math.Min(el.Width, el.Height) / 2 - 1);
+                double pad = Math.Clamp(Renderer.GetPad(el), 0, Math.Max(0, Math.Min(el.Width, el.Height) / 2 - 1));
                 Point[] corners =
                 {
                     tr.Transform(new Point(pad, pad)),

@@ -96,6 +96,10 @@ public partial class MainWindow {
         var name = dlg.AddField("Preset name", p.Name);
         dlg.Validate = () => name.Text.Trim().Length == 0 ? "Give the preset a name." : null;
         if (!dlg.Ask(this)) return;
+        var existing = UserPresets.FirstOrDefault(o => o != p && string.Equals(UserPreset.SafeName(o.Name),
+                                                                               UserPreset.SafeName(name.Text.Trim()), StringComparison.OrdinalIgnoreCase));
+        if (existing is not null && !Dlg.Confirm(this, "Replace preset?",
+            $"A preset called \"{existing.Name}\" already exists. Replace it?", "Replace")) return;
         try {
             string oldPath = p.FilePath;
             p.Name = name.Text.Trim();
@@ -110,7 +114,7 @@ public partial class MainWindow {
     private void DeleteUserPreset(UserPreset p) {
         if (!Dlg.Confirm(this, "Delete preset?", $"\"{p.Name}\" will be removed from My Presets.", "Delete", danger: true)) return;
         try { if (File.Exists(p.FilePath)) File.Delete(p.FilePath); }
-        catch (Exception ex) { Dlg.Error(this, "Couldn't delete the preset", ex.Message); }
+        catch (Exception ex) { Dlg.Error(this, "Couldn't delete the preset", ex.Message); return; }
         userPresets = null;
         BuildFxBrowser();
         Status($"Deleted preset \"{p.Name}\"");

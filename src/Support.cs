@@ -134,9 +134,10 @@ internal static class Support
             System.IO.File.WriteAllText(file, body, System.Text.Encoding.UTF8);
         }
         catch { file = null; }
-        try { Clipboard.SetText(body); } catch { }
+        bool onClipboard = true;
+        try { Clipboard.SetText(body); } catch { onClipboard = false; }
 
-        string preview = body.Length > 1500 ? body.Substring(0, 1500) + "\n…\n(Full report saved on my PC.)" : body;
+        string preview = body.Length > 1500 ? body.Substring(0, 1500) + "\n…" + (file != null ? "\n(Full report saved on my PC.)" : "") : body;
         while (true)
         {
             string action = Dlg.Show(owner, DlgKind.Info, "Send your report",
@@ -149,7 +150,8 @@ internal static class Support
                     new DlgButton("whatsapp", "WhatsApp", false, Secondary: false, Close: false),
                     new DlgButton("email", "Email", Default: true, Secondary: false, Close: false)
                 }, "cancel", null,
-                file != null ? "A copy is saved in Documents\\MEditor Support and on your clipboard." : "A copy is on your clipboard.");
+                file != null ? "A copy is saved in Documents\\MEditor Support" + (onClipboard ? " and on your clipboard." : ".")
+                : onClipboard ? "A copy is on your clipboard." : null);
             string? uri = action switch
             {
                 "email" => $"mailto:{Email}?subject={Uri.EscapeDataString("[MEditor " + kind + "] " + subject)}&body={Uri.EscapeDataString(preview)}",
@@ -174,8 +176,8 @@ internal static class Support
             {
                 Dlg.Warning(owner, action == "email" ? "No email app found" : "Couldn't open WhatsApp",
                     action == "email"
-                    ? "The report is on your clipboard. Paste it into an email to " + Email + ", or try WhatsApp."
-                    : "The report is on your clipboard. Paste it into WhatsApp to " + Phone + ", or try email.");
+                    ? (onClipboard ? "The report is on your clipboard. Paste it into an email to " : "Send the report by email to ") + Email + ", or try WhatsApp."
+                    : (onClipboard ? "The report is on your clipboard. Paste it into WhatsApp to " : "Send the report on WhatsApp to ") + Phone + ", or try email.");
                 continue;
             }
             break;
