@@ -60,7 +60,7 @@ namespace MotionStudio
         }
 
         // Copies media that lives outside the project folder into "<name> Media" and retargets the layers.
-        private List<(Layer Layer, string OldPath)> CollectMedia(string dir, string name, List<(Layer Layer, string OldPath)> moved)
+        private void CollectMedia(string dir, string name, List<(Layer Layer, string OldPath)> moved)
         {
             string mediaDir = Path.Combine(dir, name + " Media");
             string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
@@ -90,14 +90,14 @@ namespace MotionStudio
                     layer.SourcePath = framesDir;
                 }
             }
-            return moved;
         }
 
         private static string UniquePath(string want, string source)
         {
             if (!File.Exists(want))
                 return want;
-            if (File.ReadAllBytes(want).AsSpan().SequenceEqual(File.ReadAllBytes(source)))
+            if (new FileInfo(want).Length == new FileInfo(source).Length
+                && File.ReadAllBytes(want).AsSpan().SequenceEqual(File.ReadAllBytes(source)))
                 return want;
             string dir = Path.GetDirectoryName(want);
             string stem = Path.GetFileNameWithoutExtension(want);
